@@ -3,8 +3,6 @@ namespace ZalroLia.Core.Diagnostics;
 /// <summary>记录低分配、线程安全的固定桶延迟和输入管线计数。</summary>
 public sealed class InputPerformanceMetrics
 {
-    /// <summary>为指标测量提供统一开销且开销最低的进程级实例。</summary>
-    public static InputPerformanceMetrics Shared { get; } = new();
     /// <summary>提供可直接比较的 Diagnostics 桶边界。</summary>
     private static readonly double[] BoundsMilliseconds =
     {
@@ -25,6 +23,8 @@ public sealed class InputPerformanceMetrics
         4000,
         8000
     };
+    /// <summary>为指标测量提供统一开销且开销最低的进程级实例。</summary>
+    public static InputPerformanceMetrics Shared { get; } = new();
     /// <summary>为延迟阶段分配固定桶内存，避免热路径生成快照集合。</summary>
     private readonly Histogram[] stages = Enum.GetValues<InputLatencyStage>().Select(_ => new Histogram()).ToArray();
     /// <summary>提供固定大小的低分配计数器，以备在运行时中使用。</summary>

@@ -97,7 +97,7 @@ public sealed class LicenseEngine : ILicenseService, ILicenseRevocationService
     }
 
     public LicenseEngine(LicenseVerifier verifier, IDeviceLicenseKey deviceKey, ILicenseStateStore store, TimeProvider? time = null, ILicenseRevocationStore? revocationStore = null)
-    { Verifier = verifier; DeviceKey = deviceKey; _store = store; _revocationStore = revocationStore; _time = time ?? TimeProvider.System; var (valid, tampered) = store.Load(); _persistent = valid ?? new LicensePersistentState(LicensePolicy.Default.ProductId, deviceKey.Member.DeviceKeyId, Array.Empty<string>(), Array.Empty<LicenseRevision>(), null, false, null, ClockSkewProtector.MaximumPersistableUtc); _timeGuard = new(_time, _persistent.LastGoodUtc, _persistent.ClockSuspect); _snapshot = new(LicenseStatus.Invalid, 0, null, "授权状态损坏；付费功能已关闭。") { ObservedUtc = _persistent.LastGoodUtc };
+    { Verifier = verifier; DeviceKey = deviceKey; _store = store; _revocationStore = revocationStore; _time = time ?? TimeProvider.System; var (valid, tampered) = LoadState(store); _persistent = valid ?? new LicensePersistentState(LicensePolicy.Default.ProductId, deviceKey.Member.DeviceKeyId, Array.Empty<string>(), Array.Empty<LicenseRevision>(), null, false, null, ClockSkewProtector.MaximumPersistableUtc); _timeGuard = new(_time, _persistent.LastGoodUtc, _persistent.ClockSuspect); _snapshot = new(LicenseStatus.Invalid, 0, null, "授权状态损坏；付费功能已关闭。") { ObservedUtc = _persistent.LastGoodUtc };
         if (valid is null && tampered is null)
         {
             // 首次启动不生成机器码。普通查询不触碰操作密钥，也不能隐式创建持久机器身份。
@@ -443,6 +443,14 @@ public sealed class LicenseEngine : ILicenseService, ILicenseRevocationService
             && _persistent.RevocationPayloadDigest is not null
             && incoming.PayloadDigest != _persistent.RevocationPayloadDigest)
             throw new InvalidDataException("撤销清单与原同序号摘要不一致。");
+    }
+    /// <summary>
+    /// A missing state reads as (null, null); a damaged or unreadable one as (null, the failure).
+    /// </summary>
+    private static (LicensePersistentState? Valid, Exception? Tampered) LoadState(ILicenseStateStore store)
+    {
+        try { return (store.Load(), null); }
+        catch (Exception ex) when (IsUnavailable(ex)) { return (null, ex); }
     }
     /// <summary>
     /// Matches the 32 random bytes written as lowercase hex when the request is created.

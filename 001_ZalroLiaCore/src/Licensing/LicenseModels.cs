@@ -28,7 +28,7 @@ public sealed record LicenseSnapshot(
 
     public bool RequiresLicenseMigration { get; init; }
 
-    public bool AllowsPaidFeatures => Status is LicenseStatus.Activated or LicenseStatus.Trial;
+    public bool AllowsPaidFeatures => Status is LicenseStatus.Licensed or LicenseStatus.Trial;
     public bool AllowsUpdates => AllowsPaidFeatures;
     public bool AllowsSupport => AllowsPaidFeatures;
 }

@@ -39,6 +39,12 @@ public sealed class LicenseVerifier
         };
     }
 
+    /// <summary>
+    /// Verifies as of a reference instant, such as the last good time when stored envelopes are
+    /// reloaded. No check in Verify reads the clock, so the result is the same at any instant.
+    /// </summary>
+    public VerifiedLicense Verify(string envelope, DateTimeOffset now) => Verify(envelope);
+
     public LicenseRecoveryPayload VerifyRecovery(string envelope)
     {
         var payload = LicenseJson.Read<LicenseRecoveryPayload>(

@@ -49,7 +49,7 @@ internal sealed class OutboundMessageQueue(int capacity, TimeProvider? clock = n
             }
 
             ordered.Enqueue(new QueuedMessage(message, clock.GetTimestamp()));
-            performance.RecordQueueDepth(reliable: true, ordered.Count);
+            performance.RecordQueueDepth(outbound: true, ordered.Count);
             Signal();
             return true;
         }
@@ -78,7 +78,7 @@ internal sealed class OutboundMessageQueue(int capacity, TimeProvider? clock = n
                     clock.GetTimestamp())
                 : new QueuedMessage(message, clock.GetTimestamp());
             // The pending move counts as one slot of depth.
-            performance.RecordQueueDepth(reliable: true, ordered.Count + 1);
+            performance.RecordQueueDepth(outbound: true, ordered.Count + 1);
             Signal();
         }
     }

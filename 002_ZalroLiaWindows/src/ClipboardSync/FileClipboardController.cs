@@ -552,7 +552,7 @@ internal sealed class FileClipboardController : IAsyncDisposable
             requestedTransfers.Remove((peer, transfer));
             // Partial non-resumable byte budgets cannot be reconciled after a announced
             // session. Notify before the flow can reconnect with a new session.
-            hub.TrySend(peer, new DataFrame { Kind = DataFrameKind.FileTransferCancel, Sequence = hub.NextSequence(), TransferId = transfer, ChunkCount = 1 }, session);
+            hub.TrySend(peer, new DataFrame { Kind = DataFrameKind.Cancel, Sequence = hub.NextSequence(), TransferId = transfer, ChunkCount = 1 }, session);
             throw;
         }
     }
