@@ -622,9 +622,9 @@ public partial class MainWindow : Window
         var candidate = SettingsSnapshot.Capture(loadedSettings);
         // A null argument leaves that setting as it was.
         if (enabled.HasValue)
-            candidate.CheckUpdatesOnStartup = enabled.Value;
+            candidate.AutoCheckForUpdates = enabled.Value;
         if (attempt.HasValue)
-            candidate.LastUpdateCheckUtc = attempt.Value.ToUniversalTime();
+            candidate.LastAutomaticUpdateCheckUtc = attempt.Value.ToUniversalTime();
         await SaveSettingsAsync(candidate, token).ConfigureAwait(true);
         loadedSettings = candidate;
         deviceWorkspace?.UpdateSettingsSnapshot(candidate);

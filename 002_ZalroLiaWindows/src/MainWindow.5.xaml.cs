@@ -106,7 +106,7 @@ public partial class MainWindow : Window
     {
         // Cycling runs only while controlling a remote. Candidates must be enabled, allowed to
         // send input and connected.
-        if (coordinator is null || transportHub is null || coordinator.State != ControlState.ControllingRemote) return;
+        if (coordinator is null || transportHub is null || coordinator.State != ControlState.Remote) return;
         var peers = loadedSettings.Peers
             .Where(peer => peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.SendInput) && transportHub.IsConnected(peer.Id))
             .ToArray();
@@ -132,19 +132,19 @@ public partial class MainWindow : Window
 
     private async Task ToggleEdgeModeAsync()
     {
-        // Without a coordinator: StayThenSwitch → Immediate → Disabled → StayThenSwitch, and any
-        // other value goes to StayThenSwitch. The result is saved either way.
+        // Without a coordinator: Dwell → Immediate → Disabled → Dwell, and any
+        // other value goes to Dwell. The result is saved either way.
         var mode = coordinator?.ToggleEdgeSwitchMode() ?? loadedSettings.EdgeSwitchMode switch
         {
-            EdgeSwitchMode.StayThenSwitch => EdgeSwitchMode.Immediate,
+            EdgeSwitchMode.Dwell => EdgeSwitchMode.Immediate,
             EdgeSwitchMode.Immediate => EdgeSwitchMode.Disabled,
-            _ => EdgeSwitchMode.StayThenSwitch,
+            _ => EdgeSwitchMode.Dwell,
         };
         loadedSettings.EdgeSwitchMode = mode;
         await SaveSettingsAsync(loadedSettings);
         TransportStatusTextBlock.Text = mode switch
         {
-            EdgeSwitchMode.StayThenSwitch => "边缘切换：停留后切换",
+            EdgeSwitchMode.Dwell => "边缘切换：停留后切换",
             EdgeSwitchMode.Immediate => "边缘切换：立即切换",
             _ => "边缘切换：已禁用",
         };

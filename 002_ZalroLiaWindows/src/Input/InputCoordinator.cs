@@ -754,9 +754,9 @@ internal sealed partial class InputCoordinator : IDisposable
     {
         edgeSwitchMode = edgeSwitchMode switch
         {
-            EdgeSwitchMode.RequireFullStop => EdgeSwitchMode.ImmediateTouchAndHold,
-            EdgeSwitchMode.ImmediateTouchAndHold => EdgeSwitchMode.Disabled,
-            _ => EdgeSwitchMode.RequireFullStop
+            EdgeSwitchMode.Dwell => EdgeSwitchMode.Immediate,
+            EdgeSwitchMode.Immediate => EdgeSwitchMode.Disabled,
+            _ => EdgeSwitchMode.Dwell
         };
         edgeDetector.Reset();
         return edgeSwitchMode;
@@ -861,7 +861,7 @@ internal sealed partial class InputCoordinator : IDisposable
         // Edge switching is attempted only if the local pointer moved recently. With a full stop
         // required the window is max(1000, dwell + 250) ms, so dwell 900 gives 1 150 and dwell 300
         // gives 1 000.
-        long poll = edgeSwitchMode == EdgeSwitchMode.RequireFullStop
+        long poll = edgeSwitchMode == EdgeSwitchMode.Dwell
             ? Math.Max(1000, settings.EdgeDwellMilliseconds + 250)
             : 1000;
         if (lastLocalPointerActivityAt == 0 ||
@@ -892,7 +892,7 @@ internal sealed partial class InputCoordinator : IDisposable
                 reconnectPointerPosition = null;
         }
         lastLocalPointerActivityAt = Environment.TickCount64;
-        if (edgeSwitchMode == EdgeSwitchMode.ImmediateTouchAndHold)
+        if (edgeSwitchMode == EdgeSwitchMode.Immediate)
             TryBeginRemoteControlAtEdge(x, y);
     }
 

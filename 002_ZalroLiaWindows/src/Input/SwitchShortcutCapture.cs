@@ -24,7 +24,7 @@ internal sealed class SwitchShortcutCapture
     {
         // Injected events are ignored and return (false, false).
         if (!physical) return default;
-        var isTrigger = binding.Trigger == SwitchShortcutTrigger.Key && key == binding.VirtualKey;
+        var isTrigger = binding.Trigger == SwitchShortcutTrigger.Keyboard && key == binding.VirtualKey;
         // Arms only when the held modifiers match the binding exactly and no mouse button is down.
         // An extra modifier or any other held key prevents arming.
         if (!active && isTrigger && isDown && available && binding.Enabled && heldButtons.Count == 0 &&
@@ -96,7 +96,7 @@ internal sealed class SwitchShortcutCapture
         if (keys.Any(key => key is 0x10 or 0xA0 or 0xA1)) modifiers |= HotkeyModifiers.Shift;
         if (keys.Any(key => key is 0x11 or 0xA2 or 0xA3)) modifiers |= HotkeyModifiers.Control;
         if (keys.Any(key => key is 0x12 or 0xA4 or 0xA5)) modifiers |= HotkeyModifiers.Alt;
-        if (keys.Any(key => key is 0x5B or 0x5C)) modifiers |= HotkeyModifiers.Windows;
+        if (keys.Any(key => key is 0x5B or 0x5C)) modifiers |= HotkeyModifiers.Win;
         return modifiers;
     }
 }

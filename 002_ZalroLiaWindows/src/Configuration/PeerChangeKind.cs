@@ -1,0 +1,11 @@
+namespace ZalroLia.Windows.Configuration;
+
+/// <summary>How one peer differs between two settings lists.</summary>
+internal enum PeerChangeKind
+{
+    Added,
+    Removed,
+    Enabled,
+    Disabled,
+    Updated
+}
