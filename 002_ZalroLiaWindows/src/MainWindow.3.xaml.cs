@@ -415,7 +415,7 @@ public partial class MainWindow : Window
         sharedCodeProbes[device.DeviceId] = Task.Run(() => hub.TryPairAsync(
             device.Address,
             device.InputPort,
-            loadedSettings.SharedPairingCode,
+            loadedSettings.PairingCode,
             lifetime.Token));
     }
 

@@ -53,7 +53,7 @@ public sealed class LicensingTests
         Assert.Null(states.Load());
     }
 
-    private sealed class TestDeviceKey : IDeviceLicenseKey, IDisposable
+    internal sealed class TestDeviceKey : IDeviceLicenseKey, IDisposable
     {
         private readonly RSA rsa = RSA.Create(2048);
 
@@ -71,14 +71,14 @@ public sealed class LicensingTests
     }
 
     /// <summary>Keeps the JSON that the Windows stores write, so a reload goes through LicenseJson.</summary>
-    private sealed class StateStore : ILicenseStateStore
+    internal sealed class StateStore : ILicenseStateStore
     {
         private byte[]? json;
         public LicensePersistentState? Load() => json is null ? null : LicenseJson.Read<LicensePersistentState>(json, 256 * 1024);
         public void Save(LicensePersistentState state) => json = JsonSerializer.SerializeToUtf8Bytes(state, LicenseJson.Options);
     }
 
-    private sealed class TrialStore : ISelfTrialStore
+    internal sealed class TrialStore : ISelfTrialStore
     {
         private byte[]? json;
         public SelfTrialState? Load() => json is null ? null : LicenseJson.Read<SelfTrialState>(json, 8192);

@@ -79,7 +79,7 @@ public sealed class PeerLicenseLease
     public Guid SessionToken { get; } = Guid.NewGuid();
     public string? RemoteDeviceKeyId => remoteMember?.DeviceKeyId;
 
-    internal PeerLicenseLease(ILicenseService local, VerifiedLicense remote,
+    internal PeerLicenseLease(ILicenseService local, VerifiedLicense? remote,
         LicenseMember remoteMember, long generation, SelfTrialGrant? remoteTrial = null)
     {
         this.local = local;

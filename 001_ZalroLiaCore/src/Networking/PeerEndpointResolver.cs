@@ -67,7 +67,7 @@ public sealed partial class PeerEndpointResolver
         var host=PeerHostName.Normalize(hostName);
         if(hostName is not null && host is null) throw new System.Security.Authentication.AuthenticationException("认证机器名无效。");
         // A null host name keeps the previously authenticated one.
-        lock(sync) { var state=GetState(peer); var changed=!Equals(state.Address,Normalize(address))||host is not null&&state.HostName!=host; if(host is not null)state.HostName=host; state.Address=Normalize(address); if(changed)SignalChanged(state); return new(peer.Id,deviceId,fingerprint,state.HostName,state.Address); }
+        lock(sync) { var state=GetState(peer); var changed=!Equals(state.Address,Normalize(address))||host is not null&&state.HostName!=host; if(host is not null)state.HostName=host; state.Address=Normalize(address); state.PeerId=peer.Id; state.Port=peer.Port; if(changed)SignalChanged(state); return new(peer.Id,deviceId,fingerprint,state.HostName,state.Address,state.Port); }
     }
     EndpointState GetState(PeerSettings peer){var key=GetKey(peer);if(!states.TryGetValue(key,out var s))states[key]=s=new();return s;}
     /// <summary>
@@ -89,6 +89,7 @@ public sealed partial class PeerEndpointResolver
     static IPAddress Normalize(IPAddress address)=>address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
     sealed class EndpointState {
         internal string? HostName; internal IPAddress? Address;
+        internal Guid PeerId; internal int Port;
         internal long Revision,RejectionRevision;
         internal TaskCompletionSource Changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
         internal Dictionary<(int Port,IPAddress Address),long> Rejected { get; } = new();
