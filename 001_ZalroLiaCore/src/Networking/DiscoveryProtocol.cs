@@ -123,12 +123,123 @@ public static class ZalroLiaDiscoveryProtocol
                 }
             }
         }
-        catch (InvalidDataException)
+        catch (Exception exception) when (exception is InvalidDataException or DecoderFallbackException)
         {
             // 局域网自动发现包直接丢弃，不能因异常数据影响 GUI。
         }
         return false;
     }
+
+    /// <summary>
+    /// Reads the PTR, SRV and TXT records that <see cref="CreateAnnouncement"/> writes, in any
+    /// order and in any section. A query, a truncated or malformed packet, or one without a
+    /// complete record set for the service yields false. The TTL is the lowest of the three.
+    /// </summary>
+    public static bool TryParseAnnouncement(
+        ReadOnlySpan<byte> packet,
+        IPAddress source,
+        out DiscoveredZalroLiaDevice device)
+    {
+        device = null!;
+        try
+        {
+            // 0x8000 is the response flag. Questions and all three record sections share the cap
+            // of 64 that IsServiceQuery applies to questions.
+            if (packet.Length is < 12 or > MaximumPacketLength || (ReadUInt16(packet, 2) & 0x8000) == 0)
+            {
+                return false;
+            }
+            var questionCount = ReadUInt16(packet, 4);
+            var recordCount = ReadUInt16(packet, 6) + ReadUInt16(packet, 8) + ReadUInt16(packet, 10);
+            if (questionCount + recordCount > MaximumRecords)
+            {
+                return false;
+            }
+            var offset = 12;
+            for (var questionIndex = 0; questionIndex < questionCount; questionIndex++)
+            {
+                ReadName(packet, ref offset);
+                offset += 4;
+            }
+            var records = new List<(string Name, ushort Type, uint Ttl, int Offset, int Length)>();
+            for (var recordIndex = 0; recordIndex < recordCount; recordIndex++)
+            {
+                var name = ReadName(packet, ref offset);
+                // Type, class, TTL and data length take 10 bytes. The class is not checked.
+                var type = ReadUInt16(packet, offset);
+                var ttl = ReadUInt32(packet, offset + 4);
+                var length = ReadUInt16(packet, offset + 8);
+                offset += 10;
+                Ensure(packet, offset, length);
+                records.Add((name, type, ttl, offset, length));
+                offset += length;
+            }
+            var pointer = records.FindIndex(record => record.Type == PointerRecord &&
+                string.Equals(record.Name, ServiceName, StringComparison.OrdinalIgnoreCase));
+            if (pointer < 0)
+            {
+                return false;
+            }
+            var instanceOffset = records[pointer].Offset;
+            var instance = ReadName(packet, ref instanceOffset);
+            var service = records.FindIndex(record => record.Type == ServiceRecord && record.Length >= 7 &&
+                string.Equals(record.Name, instance, StringComparison.OrdinalIgnoreCase));
+            var text = records.FindIndex(record => record.Type == TextRecord &&
+                string.Equals(record.Name, instance, StringComparison.OrdinalIgnoreCase));
+            if (service < 0 || text < 0)
+            {
+                return false;
+            }
+            // TXT data is a run of length-prefixed "key=value" strings; the first of a key wins.
+            var entries = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var cursor = records[text].Offset;
+            var end = cursor + records[text].Length;
+            while (cursor < end)
+            {
+                var length = packet[cursor++];
+                if (length > end - cursor)
+                {
+                    throw new InvalidDataException("mDNS TXT 字段被截断。");
+                }
+                var entry = StrictUtf8.GetString(packet.Slice(cursor, length));
+                cursor += length;
+                var separator = entry.IndexOf('=');
+                if (separator > 0)
+                {
+                    entries.TryAdd(entry[..separator], entry[(separator + 1)..]);
+                }
+            }
+            var inputPort = ReadUInt16(packet, records[service].Offset + 4);
+            var pairingPort = 0;
+            if (!entries.TryGetValue("id", out var idText) || !Guid.TryParse(idText, out var deviceId) ||
+                deviceId == Guid.Empty || !entries.TryGetValue("name", out var deviceName) ||
+                !TryParsePort(entries.GetValueOrDefault("data"), out var dataPort) || inputPort < 1 ||
+                (entries.TryGetValue("pairing", out var pairingText) && !TryParsePort(pairingText, out pairingPort)))
+            {
+                return false;
+            }
+            var timeToLive = Math.Min(records[pointer].Ttl, Math.Min(records[service].Ttl, records[text].Ttl));
+            device = new DiscoveredZalroLiaDevice(
+                deviceId,
+                NormalizeName(deviceName),
+                source,
+                inputPort,
+                dataPort,
+                TimeSpan.FromSeconds(timeToLive))
+            {
+                PairingPort = pairingPort
+            };
+            return true;
+        }
+        catch (Exception exception) when (exception is InvalidDataException or DecoderFallbackException)
+        {
+            return false;
+        }
+    }
+
+    private static bool TryParsePort(string? value, out int port) =>
+        int.TryParse(value, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out port) &&
+        port is >= 1 and <= 65535;
 
     private static void WriteRecord(
         Stream output,
