@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
 using ZalroLia.Core.Licensing;
