@@ -23,7 +23,6 @@ using ZalroLia.Windows.Licensing;
 using ZalroLia.Windows.Networking;
 using ZalroLia.Windows.SystemIntegration;
 using ZalroLia.Windows.Updates;
-using NativeMethods = ZalroLia.Windows.Diagnostics.NativeMethods;
 
 namespace ZalroLia.Windows;
 

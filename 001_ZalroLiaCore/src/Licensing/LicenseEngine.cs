@@ -96,7 +96,7 @@ public sealed class LicenseEngine : ILicenseService, ILicenseRevocationService
         }
     }
 
-    public LicenseEngine(LicenseVerifier verifier, IDeviceLicenseKey deviceKey, ILicenseStateStore store, TimeProvider? time = null, ILicenseRevocationStore? revocationStore = null)
+    public LicenseEngine(LicenseVerifier verifier, IDeviceLicenseKey deviceKey, ILicenseStateStore store, TimeProvider? time = null, ILicenseRevocationStore? revocationStore = null, LicenseVerifier? retiredVerifier = null)
     { Verifier = verifier; DeviceKey = deviceKey; _store = store; _revocationStore = revocationStore; _time = time ?? TimeProvider.System; var (valid, tampered) = LoadState(store); _persistent = valid ?? new LicensePersistentState(LicensePolicy.Default.ProductId, deviceKey.Member.DeviceKeyId, Array.Empty<string>(), Array.Empty<LicenseRevision>(), null, false, null, ClockSkewProtector.MaximumPersistableUtc); _timeGuard = new(_time, _persistent.LastGoodUtc, _persistent.ClockSuspect); _snapshot = new(LicenseStatus.Invalid, 0, null, "授权状态损坏；付费功能已关闭。") { ObservedUtc = _persistent.LastGoodUtc };
         if (valid is null && tampered is null)
         {
@@ -111,8 +111,11 @@ public sealed class LicenseEngine : ILicenseService, ILicenseRevocationService
         if (valid is not null)
         {
             // Stored envelopes are checked against the last good time, not the current clock, so a
-            // wound-back clock does not change the result at load.
-            _verified = valid.Envelopes.Select(e => Verifier.Verify(e, now: _timeGuard.LastGoodUtc)).ToImmutableArray();
+            // wound-back clock does not change the result at load. Envelopes that only the retired
+            // trust accepts are kept apart: they block a new trial and may carry a retired trial over.
+            _retiredTrialLicenses = retiredVerifier is null ? [] : [.. valid.Envelopes.Where(e => TryVerify(Verifier, e) is null).Select(e => TryVerify(retiredVerifier, e)).OfType<VerifiedLicense>()];
+            _retiredTrialPayload = !_retiredTrialLicenses.IsEmpty;
+            _verified = valid.Envelopes.Where(e => !_retiredTrialLicenses.Any(l => l.Envelope == e)).Select(e => Verifier.Verify(e, now: _timeGuard.LastGoodUtc)).ToImmutableArray();
             if (_verified.Any(l => !l.Payload.Members.Contains(DeviceKey.Member)))
                 throw new InvalidDataException("授权设备身份不一致。");
             if (!IsValidBindingRevisions(_persistent) || _persistent.RecoveryNonce is not null && !IsLowerHex(_persistent.RecoveryNonce) || _persistent.RecoverySequence < 0)
@@ -157,6 +160,7 @@ public sealed class LicenseEngine : ILicenseService, ILicenseRevocationService
             {
                 ObservedUtc = now,
                 RequiresLicenseMigration = migration,
+                NeedsMaintenance = _revocationStorageUnavailable || _revocationsUnavailable || _timeGuard.IsSuspect != _persistent.ClockSuspect,
                 Description = migration && status == LicenseStatus.Unlicensed ? "旧开发授权已退役；请导出本机请求并导入正式授权，不能重新开启试用。" : _snapshot.Description
             };
         }
@@ -451,6 +455,11 @@ public sealed class LicenseEngine : ILicenseService, ILicenseRevocationService
     {
         try { return (store.Load(), null); }
         catch (Exception ex) when (IsUnavailable(ex)) { return (null, ex); }
+    }
+    private VerifiedLicense? TryVerify(LicenseVerifier verifier, string envelope)
+    {
+        try { return verifier.Verify(envelope, now: _timeGuard.LastGoodUtc); }
+        catch (Exception ex) when (IsUnavailable(ex)) { return null; }
     }
     /// <summary>
     /// Matches the 32 random bytes written as lowercase hex when the request is created.

@@ -28,6 +28,9 @@ public sealed record LicenseSnapshot(
 
     public bool RequiresLicenseMigration { get; init; }
 
+    /// <summary>True while an accepted revocation list or a new clock-suspect mark is not yet stored; a Flush stores it.</summary>
+    public bool NeedsMaintenance { get; init; }
+
     public bool AllowsPaidFeatures => Status is LicenseStatus.Licensed or LicenseStatus.Trial;
     public bool AllowsUpdates => AllowsPaidFeatures;
     public bool AllowsSupport => AllowsPaidFeatures;

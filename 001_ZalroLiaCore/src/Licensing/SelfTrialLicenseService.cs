@@ -102,7 +102,7 @@ public sealed class SelfTrialLicenseService : ISelfTrialLicenseService
             LicenseStatus.Invalid => invalid,
             _ => "可在授权管理开启一次三天试用，或导入正式授权。",
         })!;
-        return new(effective, generation, null, description) { ObservedUtc = now, SelfTrial = grant };
+        return new(effective, generation, null, description) { ObservedUtc = now, SelfTrial = grant, NeedsMaintenance = formal.NeedsMaintenance };
     }
 
     private LicenseSnapshot RequireLicenseMigration(LicenseSnapshot source, DateTimeOffset now)

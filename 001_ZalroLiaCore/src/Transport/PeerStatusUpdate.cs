@@ -33,7 +33,7 @@ public readonly record struct PeerStatusUpdate(
         new(peerId, status, $"{prefix}{exception.Message}{suffix}")
         {
             FailureKind = exception is ProtocolVersionMismatchException
-                ? TransportFailureKind.ProtocolMismatch
+                ? TransportFailureKind.IncompatibleProtocol
                 : exception is AuthenticationException
                     ? TransportFailureKind.AuthenticationRejected
                     : TransportFailureKind.ConnectionFailed,

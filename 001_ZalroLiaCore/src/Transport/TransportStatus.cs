@@ -16,7 +16,7 @@ public enum TransportFailureKind
 {
     None,
     ConnectionFailed,
-    ProtocolMismatch,
+    IncompatibleProtocol,
     AuthenticationRejected
 }
 

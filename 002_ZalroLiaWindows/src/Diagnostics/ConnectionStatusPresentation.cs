@@ -17,7 +17,7 @@ internal sealed record ConnectionStatusPresentation(
         string title = update.FailureKind switch
         {
             TransportFailureKind.IncompatibleProtocol => "版本不兼容",
-            TransportFailureKind.IdentityMismatch => "身份校验失败",
+            TransportFailureKind.AuthenticationRejected => "身份校验失败",
             TransportFailureKind.ConnectionFailed => "连接失败",
             _ => update.Status switch
             {
@@ -36,10 +36,10 @@ internal sealed record ConnectionStatusPresentation(
         {
             string reason = license.Status switch
             {
-                ZalroLia.Core.Licensing.LicenseStatus.Missing => "本机未授权，请导入厂商授权证书",
+                ZalroLia.Core.Licensing.LicenseStatus.Unlicensed => "本机未授权，请导入厂商授权证书",
                 ZalroLia.Core.Licensing.LicenseStatus.Expired => "本机授权已到期，请续期并导入新证书",
                 ZalroLia.Core.Licensing.LicenseStatus.NotYetValid => "本机授权尚未生效，请等待约定生效时间",
-                ZalroLia.Core.Licensing.LicenseStatus.ClockUntrusted => "本机授权需要时钟校验，请查看授权详情",
+                ZalroLia.Core.Licensing.LicenseStatus.ClockSuspect => "本机授权需要时钟校验，请查看授权详情",
                 ZalroLia.Core.Licensing.LicenseStatus.Invalid => "本机授权不可用，请查看授权详情",
                 ZalroLia.Core.Licensing.LicenseStatus.Revoked => "此授权已取消，请导入新购买的有效授权",
                 _ => "设备组授权尚未就绪，请确认双方证书有效且属于同一设备组"

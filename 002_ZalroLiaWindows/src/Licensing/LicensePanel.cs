@@ -1,4 +1,3 @@
-using ZalroLia.Core.Infrastructure;
 using ZalroLia.Core.Licensing;
 using Microsoft.Win32;
 using System.IO;
@@ -263,7 +262,7 @@ internal sealed class LicensePanel : System.Windows.Controls.UserControl
         // so a user who collapses it is not overridden on each tick.
         if (previousStatus != snapshot.Status)
         {
-            if (snapshot.Status == LicenseStatus.ClockReplayDetected && snapshot.License is not null)
+            if (snapshot.Status == LicenseStatus.ClockSuspect && snapshot.License is not null)
             {
                 recoveryPanel.IsExpanded = true;
             }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using ZalroLia.Core.Licensing;
 
@@ -25,10 +26,10 @@ internal sealed record LicensePresentation(
         var state = snapshot.Status switch
         {
             LicenseStatus.Trial => "试用中",
-            LicenseStatus.Active => "已授权",
-            LicenseStatus.Pending => "待生效",
+            LicenseStatus.Licensed => "已授权",
+            LicenseStatus.NotYetValid => "待生效",
             LicenseStatus.Expired => "已到期",
-            LicenseStatus.Recovery => "待校时恢复",
+            LicenseStatus.ClockSuspect => "待校时恢复",
             LicenseStatus.Invalid => "授权暂不可用",
             LicenseStatus.Revoked => "此授权已取消",
             _ => "未授权",
@@ -130,21 +131,21 @@ internal sealed record LicensePresentation(
         // reached.
         details.Append($"操作提示：{snapshot.Status switch
         {
-            LicenseStatus.NoLicense when snapshot.RequiresLicenseMigration =>
+            LicenseStatus.Unlicensed when snapshot.RequiresLicenseMigration =>
                 "请导出本机授权请求，收到授权文件后导入；原设备身份和试用记录保留。",
-            LicenseStatus.NoLicense =>
+            LicenseStatus.Unlicensed =>
                 "可使用试用入口；如需导入授权，请先导出本机授权请求并交给授权签发方处理。",
             LicenseStatus.Expired when snapshot.SelfTrial is not null =>
                 "试用已结束，请导入有效授权文件。",
             LicenseStatus.Expired =>
                 "当前授权已到期，请导入有效授权文件。",
-            LicenseStatus.Pending =>
+            LicenseStatus.NotYetValid =>
                 "证书尚未到生效时间，届时自动生效，无需重复导入。",
-            LicenseStatus.Recovery when snapshot.SelfTrial is not null =>
+            LicenseStatus.ClockSuspect when snapshot.SelfTrial is not null =>
                 "试用时间异常，请核对系统日期并联系支持，或导入正式授权。",
-            LicenseStatus.Recovery when snapshot.RequiresLicenseMigration =>
+            LicenseStatus.ClockSuspect when snapshot.RequiresLicenseMigration =>
                 "请核对系统日期和时间，并导出本机请求、导入授权文件后申请校时恢复。",
-            LicenseStatus.Recovery =>
+            LicenseStatus.ClockSuspect =>
                 "请核对系统日期和时间；如仍无法恢复，可向签发方申请校时恢复。",
             LicenseStatus.Invalid =>
                 "请检查当前程序和授权文件；如问题持续，请联系授权签发方。",
@@ -166,8 +167,8 @@ internal sealed record LicensePresentation(
         return active ? "有效" : status switch
         {
             LicenseStatus.Expired => "已停止（续期后恢复）",
-            LicenseStatus.Pending => "待生效",
-            LicenseStatus.NoLicense => "未开通",
+            LicenseStatus.NotYetValid => "待生效",
+            LicenseStatus.Unlicensed => "未开通",
             LicenseStatus.Revoked => "已停止（此授权已取消）",
             _ => "暂不可用",
         };
@@ -182,7 +183,7 @@ internal sealed record LicensePresentation(
     {
         // Recovery and Revoked return before any clock comparison, because neither depends on the
         // dates.
-        if (snapshot.Status == LicenseStatus.Recovery)
+        if (snapshot.Status == LicenseStatus.ClockSuspect)
         {
             return "待校时恢复后确认";
         }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Collections.Immutable;
+using System.IO;
 using System.Security.Cryptography;
 using ZalroLia.Core.Licensing;
 

@@ -79,16 +79,16 @@ internal sealed class WindowsLicenseRuntime
             runtime.device = WindowsDeviceLicenseKey.Open(runtime.storage);
             runtime.revocations = new WindowsLicenseRevocationStore(runtime.storage);
             runtime.Engine = new LicenseEngine(
-                runtime.storage,
-                runtime.device,
                 runtime.Verifier,
+                runtime.device,
+                runtime.storage,
                 retiredVerifier: VendorLicenseTrust.CreateRetiredMigrationVerifier(),
                 revocationStore: runtime.revocations);
             runtime.integrity = new ReleaseIntegrityGuard(runtime.Verifier);
             runtime.trials = new SelfTrialLicenseService(
                 runtime.Engine,
                 new WindowsSelfTrialStore(null, false),
-                isRuntimeIntegrityVerified: () => runtime.integrity?.Verdict.Accepted == true);
+                allowRetiredTrialMigration: () => runtime.integrity?.Verdict.Accepted == true);
         }
         catch (Exception ex)
         {
@@ -113,7 +113,7 @@ internal sealed class WindowsLicenseRuntime
             if (currentEngine is null || Volatile.Read(ref disposed))
             {
                 return new LicenseSnapshot(
-                    LicenseStatus.Error,
+                    LicenseStatus.Invalid,
                     publishedGeneration,
                     null,
                     error);
@@ -132,12 +132,12 @@ internal sealed class WindowsLicenseRuntime
                 previousEngineGeneration = snap.Generation;
                 previousIntegrityAccepted = integrityVerdict.Accepted;
             }
-            // A failed or pending integrity check overrides any license status with Error.
+            // A failed or pending integrity check overrides any license status with Invalid.
             if (!integrityVerdict.Accepted)
             {
                 return snap with
                 {
-                    Status = LicenseStatus.Error,
+                    Status = LicenseStatus.Invalid,
                     Generation = publishedGeneration,
                     Description = integrityVerdict.Description,
                 };
@@ -150,7 +150,7 @@ internal sealed class WindowsLicenseRuntime
     /// A trial is possible only when no license is present and the trial service agrees.
     /// </summary>
     public bool CanStartTrial =>
-        GetSnapshot().Status == LicenseStatus.Missing && trials?.CanStartTrial == true;
+        GetSnapshot().Status == LicenseStatus.Unlicensed && trials?.CanStartTrial == true;
     public void StartTrial()
     {
         lock (lifetimeSync)
@@ -222,7 +222,7 @@ internal sealed class WindowsLicenseRuntime
             if (disposed)
                 return;
             // disposed is set first, so GetSnapshot, which reads it without lifetimeSync, reports
-            // Error at once.
+            // Invalid at once.
             Volatile.Write(ref disposed, true);
             integrity?.Dispose();
             integrity = null;
@@ -248,6 +248,16 @@ internal sealed class WindowsLicenseRuntime
             }
         }
     }
+
+    /// <summary>
+    /// Paid features may keep running offline only while the current snapshot allows them.
+    /// </summary>
+    internal bool CanOperateOffline => GetSnapshot().AllowsPaidFeatures;
+
+    /// <summary>
+    /// Retries storing the licence and revocation state off the UI thread.
+    /// </summary>
+    internal Task RunMaintenanceAsync() => Task.Run(Flush);
 
     internal void Flush()
     {

@@ -79,8 +79,7 @@ internal static class StartupRegistration
                 // The image is checked again just before its path goes to the scheduler, so the
                 // check sits as close as possible to the registration.
                 PrivilegedCodePathSecurity.RequireImage(processPath);
-                dynamicScheduler.RegisterTaskDefinition(
-                    folder,
+                folder.RegisterTaskDefinition(
                     TaskName,
                     task,
                     TASK_CREATE_OR_UPDATE,
