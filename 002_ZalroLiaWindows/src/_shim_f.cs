@@ -7,20 +7,6 @@ namespace ZalroLia.Windows
     }
 }
 
-namespace ZalroLia.Windows.SystemIntegration
-{
-    // Issue 9. ConfigurationMigration implements it for InstallationLifecycle.
-    internal interface IConfigurationData
-    {
-        List<ProfileTransfer> Plan(string directory, IReadOnlyList<string> previousDirectories);
-        void Validate(string directory, IReadOnlyList<string> previousDirectories, IReadOnlyList<ProfileTransfer> transfers);
-        void Publish(string directory, IReadOnlyList<ProfileTransfer> transfers);
-        void Rollback(IReadOnlyList<ProfileTransfer> transfers);
-        void Commit(IReadOnlyList<ProfileTransfer> transfers);
-        void Delete(string directory);
-    }
-}
-
 namespace ZalroLia.Windows.FileTransfer
 {
     // Issue 12. Members DiagnosticsRecorder uses.

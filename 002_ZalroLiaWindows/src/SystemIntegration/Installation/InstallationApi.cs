@@ -2,17 +2,16 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Win32;
-using ZalroLia.Core.Logging;
 
 namespace ZalroLia.Windows.SystemIntegration.Installation;
 
 internal interface IInstallationSystem
 {
     void RequireAdministrator();
-    void ValidateCodeDirectory(string directory, bool create);
+    void ValidateCodeDirectory(string directory, bool requireCompletePayload);
     void RequireCodeImage(string image);
     string? ReadDirectory();
-    void WriteDirectory(string directory);
+    void WriteDirectory(string? directory);
 
     InstallationService? ReadService();
     /// <summary>
@@ -21,13 +20,13 @@ internal interface IInstallationSystem
     /// </summary>
     void StopService(InstallationService expected);
     void DisableService(InstallationService expected);
-    void ConfigureService(InstallationService service, InstallationService expected);
+    void ConfigureService(InstallationService service, InstallationService? expected);
     void StartService(InstallationService expected);
     void DeleteService(InstallationService expected);
 
     InstallationTask? ReadTask();
     void PauseTask(InstallationTask expected);
-    void WriteTask(string xml, InstallationTask expected);
+    void WriteTask(string xml, InstallationTask? expected);
     void CreateTask(string image);
     void DeleteTask(InstallationTask expected);
 

@@ -66,7 +66,7 @@ sealed class WindowsInstallationTasks : IDisposable
         finally { Release(task); }
     }
 
-    internal static void Write(string xml, InstallationTask expected)
+    internal static void Write(string xml, InstallationTask? expected)
     {
         RequireSafeTask(xml);
         using var connection = new WindowsInstallationTasks();
