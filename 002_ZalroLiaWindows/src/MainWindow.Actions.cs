@@ -74,7 +74,7 @@ public partial class MainWindow
         }
         // The cursor is returned locally before every connection drops, so input is not left on a
         // disconnected remote.
-        coordinator?.StopBroadcast(returnCursor: true);
+        coordinator?.ReturnToLocal();
         TransportStatusTextBlock.Text = "网络：正在强制重连全部设备……";
         await Task.WhenAll(hub.ReconnectAllAsync(), dataHub?.ReconnectAllAsync() ?? Task.CompletedTask);
         diagnostics.RecordAction("Reconnect", success: true);

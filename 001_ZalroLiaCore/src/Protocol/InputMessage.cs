@@ -57,6 +57,10 @@ public record struct InputMessage(MessageKind Kind, long Sequence, int Data1, in
     public static InputMessage SwitchBack(long sequence, int edge, int position, int generation) =>
         new(MessageKind.SwitchBack, sequence, edge, position, 0, generation);
 
+    /// <summary>Names, by device id, the peer that a controlled device asks its controller to move on to.</summary>
+    public static InputMessage PeerSwitchTarget(long sequence, Guid deviceId) =>
+        WithGuid(MessageKind.PeerSwitchTarget, sequence, deviceId);
+
     public static InputMessage BroadcastStart(long sequence, int generation) =>
         new(MessageKind.BroadcastStart, sequence, 0, 0, 0, generation);
 

@@ -561,7 +561,7 @@ internal sealed partial class InputCoordinator : IDisposable
             !peers.TryGetValue(peerId, out PeerSettings? authorizedPeer) ||
             !authorizedPeer.Enabled ||
             !authorizedPeer.Permissions.HasFlag(
-                PeerPermissions.ControlRemote | PeerPermissions.SendFiles) ||
+                PeerPermissions.ControlRemote | PeerPermissions.FileSend) ||
             !transport.IsConnected(peerId) ||
             !BeginRemoteControl(fileRoute))
         {
@@ -2640,8 +2640,8 @@ internal sealed partial class InputCoordinator : IDisposable
                 ReleaseIncomingControl();
             }
 
-            if ((revoked & (PeerPermissions.SendFiles |
-                            PeerPermissions.ReceiveFiles)) != 0)
+            if ((revoked & (PeerPermissions.FileSend |
+                            PeerPermissions.FileReceive)) != 0)
             {
                 if (reverseFileDragPeerId == peerId)
                     CancelReverseFileDragProbe(recoverToLocal: false);
@@ -2688,8 +2688,8 @@ internal sealed partial class InputCoordinator : IDisposable
             MessageKind.ClipboardAnnouncement or MessageKind.Heartbeat or
             MessageKind.TopologyUpdate or MessageKind.SwitchBack => PeerPermissions.None,
             MessageKind.LockWorkstation => PeerPermissions.LockRemote,
-            MessageKind.FileDragProbe or MessageKind.FileDragReady => PeerPermissions.SendFiles,
-            MessageKind.FileDragStart or MessageKind.FileDragDrop => PeerPermissions.ReceiveFiles,
+            MessageKind.FileDragProbe or MessageKind.FileDragReady => PeerPermissions.FileSend,
+            MessageKind.FileDragStart or MessageKind.FileDragDrop => PeerPermissions.FileReceive,
             MessageKind.ClipboardBytes or MessageKind.ClipboardRelease => PeerPermissions.ControlRemote,
             _ => PeerPermissions.ReceiveControl
         };
@@ -2758,8 +2758,8 @@ internal sealed partial class InputCoordinator : IDisposable
             !transport.CanSendInputToPeer(peerId) ||
             !peers.TryGetValue(peerId, out PeerSettings? peer) ||
             !peer.Enabled ||
-            !peer.Permissions.HasFlag(PeerPermissions.ReceiveFiles) ||
-            !transport.HasRemotePermission(peerId, PeerPermissions.SendFiles))
+            !peer.Permissions.HasFlag(PeerPermissions.FileReceive) ||
+            !transport.HasRemotePermission(peerId, PeerPermissions.FileSend))
             return false;
 
         InputMessage probe = InputMessage.FileDragProbe(
@@ -2840,7 +2840,7 @@ internal sealed partial class InputCoordinator : IDisposable
             !AllowsIncomingMessage(
                 peerId,
                 InputMessage.FileDragProbe(0, incomingGeneration)) ||
-            !transport.HasRemotePermission(peerId, PeerPermissions.ReceiveFiles))
+            !transport.HasRemotePermission(peerId, PeerPermissions.FileReceive))
             return false;
         InputMessage proposal = InputMessage.SwitchBack(
             transport.NextSequence(),
@@ -2958,10 +2958,10 @@ internal sealed partial class InputCoordinator : IDisposable
             active.StartSequence == request.StartSequence &&
             peers.TryGetValue(request.PeerId, out PeerSettings? peer) &&
             peer.Enabled &&
-            peer.Permissions.HasFlag(PeerPermissions.SendFiles) &&
+            peer.Permissions.HasFlag(PeerPermissions.FileSend) &&
             transport.HasRemotePermission(
                 request.PeerId,
-                PeerPermissions.ReceiveFiles) &&
+                PeerPermissions.FileReceive) &&
             transport.CanReceiveLicensedMessage(
                 request.PeerId,
                 InputMessage.FileDragProbe(0, request.Generation),

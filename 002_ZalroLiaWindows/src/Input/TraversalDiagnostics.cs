@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading.Channels;
 
 namespace ZalroLia.Windows.Input;
