@@ -16,7 +16,7 @@ internal sealed class SecureDesktopInputClient : IDisposable
     private readonly WakeRetryScheduler wakeScheduler;
     const int ReconnectBackoffMilliseconds = 250;
     const long AdmissionEvidenceThrottleMilliseconds = 5_000;
-    const int PacketMagic = 0x4C4D5349;
+    internal const int PacketMagic = 0x4C4D5349;
     private readonly object sync = new();
     private NamedPipeClientStream? pipe;
     private int pipeSessionId = -1;
