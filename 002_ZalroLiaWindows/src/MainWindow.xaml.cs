@@ -236,7 +236,7 @@ public partial class MainWindow
         // dispatched work uses the ones current when the drop happened. A null lease means no paid
         // session and the drop is rejected.
         FileTransferController? receiver = fileTransferController;
-        DataSessionLease? lease = dataHub?.GetPaidSessionToken(peerId);
+        DataSessionLease? lease = dataHub?.GetPaidSessionLease(peerId);
         _ = Dispatcher.BeginInvoke(async () =>
         {
             try

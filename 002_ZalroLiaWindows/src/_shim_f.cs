@@ -6,16 +6,3 @@ namespace ZalroLia.Windows
     {
     }
 }
-
-namespace ZalroLia.Windows.FileTransfer
-{
-    // Issue 12. Members DiagnosticsRecorder uses.
-    internal enum FileTransferPhase
-    {
-        Completed,
-        Failed,
-        Cancelled
-    }
-
-    internal sealed record FileTransferStatus(Guid TransferId, Guid PeerId, FileTransferPhase Phase, long TransferredBytes, long TotalBytes);
-}

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using ZalroLia.Core.Configuration;
+using ZalroLia.Core.DataTransfer;
 using ZalroLia.Core.Licensing;
 using ZalroLia.Core.Protocol;
 using ZalroLia.Core.Security;
@@ -10,7 +11,7 @@ namespace ZalroLia.Core.Tests;
 
 public sealed class TransportTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
     [Fact]
     public async Task TrialPairConnectsCarriesKeysAndMeasuresLatency()
@@ -56,15 +57,18 @@ public sealed class TransportTests
         Assert.False(pair.B.Hub.IsConnected(pair.B.PeerId));
     }
 
-    private static Task<PeerStatusUpdate> Status(MultiPeerTransportHub hub, Func<PeerStatusUpdate, bool> match)
+    private static Task<PeerStatusUpdate> Status(MultiPeerTransportHub hub, Func<PeerStatusUpdate, bool> match) =>
+        Status(handler => hub.StatusChanged += handler, match);
+
+    private static Task<PeerStatusUpdate> Status(Action<Action<PeerStatusUpdate>> subscribe, Func<PeerStatusUpdate, bool> match)
     {
         var seen = new TaskCompletionSource<PeerStatusUpdate>(TaskCreationOptions.RunContinuationsAsynchronously);
-        hub.StatusChanged += update => { if (match(update)) seen.TrySetResult(update); };
+        subscribe(update => { if (match(update)) seen.TrySetResult(update); });
         return seen.Task;
     }
 
-    /// <summary>Two hubs on loopback whose settings name each other as paired, pinned peers.</summary>
-    private sealed class HubPair : IAsyncDisposable
+    /// <summary>Two devices on loopback whose settings name each other as paired, pinned peers.</summary>
+    internal sealed class HubPair : IAsyncDisposable
     {
         internal HubPair(bool trial, string? pinnedAtA = null)
         {
@@ -91,6 +95,16 @@ public sealed class TransportTests
             await Task.WhenAll(connected).WaitAsync(Wait);
         }
 
+        /// <summary>Starts the two data hubs alone and waits until both report the connection.</summary>
+        internal async Task ConnectDataAsync()
+        {
+            var connected = new[] { A, B }.Select(node => Status(handler => node.DataHub.StatusChanged += handler,
+                update => update.Status == TransportStatus.Connected)).ToArray();
+            A.DataHub.Start();
+            B.DataHub.Start();
+            await Task.WhenAll(connected).WaitAsync(Wait);
+        }
+
         public async ValueTask DisposeAsync()
         {
             await A.DisposeAsync();
@@ -98,8 +112,8 @@ public sealed class TransportTests
         }
     }
 
-    /// <summary>One device: its identity, a self-trial licence on in-memory stores, settings and hub.</summary>
-    private sealed class Node : IAsyncDisposable
+    /// <summary>One device: its identity, a self-trial licence on in-memory stores, settings and hubs.</summary>
+    internal sealed class Node : IAsyncDisposable
     {
         private readonly LicensingTests.TestDeviceKey key = new();
         private readonly CertificateIdentity identity = CertificateIdentity.Load(CertificateIdentity.CreatePkcs12("测试设备"));
@@ -116,6 +130,10 @@ public sealed class TransportTests
 
         internal MultiPeerTransportHub Hub { get; private set; } = null!;
 
+        internal MultiPeerDataHub DataHub { get; private set; } = null!;
+
+        internal Guid DeviceId => Settings.DeviceId;
+
         /// <summary>This node's record of its one peer.</summary>
         internal Guid PeerId => Settings.Peers[0].Id;
 
@@ -124,6 +142,7 @@ public sealed class TransportTests
             DisplayName = "对端",
             Host = IPAddress.Loopback.ToString(),
             Port = Settings.Port,
+            DataPort = Settings.DataPort,
             RemoteDeviceId = Settings.DeviceId,
             RemoteCertificateFingerprint = pinnedFingerprint ?? identity.Fingerprint
         };
@@ -132,11 +151,13 @@ public sealed class TransportTests
         {
             Settings.Peers.Add(peer);
             Hub = new MultiPeerTransportHub(Settings, identity, license: license);
+            DataHub = new MultiPeerDataHub(Settings, identity, license);
         }
 
         public async ValueTask DisposeAsync()
         {
             if (Hub is not null) await Hub.DisposeAsync();
+            if (DataHub is not null) await DataHub.DisposeAsync();
             identity.Dispose();
             key.Dispose();
         }

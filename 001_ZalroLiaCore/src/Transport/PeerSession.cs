@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.IO;
 using System.Security.Authentication;
 using System.Text.Json;
+using ZalroLia.Core.Configuration;
 using ZalroLia.Core.Diagnostics;
 using ZalroLia.Core.Licensing;
 using ZalroLia.Core.Protocol;
@@ -15,7 +16,7 @@ namespace ZalroLia.Core.Transport;
 /// One TLS session with a paired device. Input frames carry strictly increasing sequence numbers.
 /// The session ends when any of its receive, send or heartbeat loops finishes.
 /// </summary>
-internal sealed class PeerSession : IAsyncDisposable
+internal sealed class PeerSession : IPeerSession
 {
     private static readonly TimeSpan ReceiveTimeout = TimeSpan.FromSeconds(8);
     private readonly SslStream stream;
@@ -67,6 +68,9 @@ internal sealed class PeerSession : IAsyncDisposable
     internal Func<InputMessage, bool>? OutboundAllowed { get; set; }
 
     internal PeerLicenseLease? LicenseLease { get; set; }
+
+    /// <summary>What the peer grants this device, from its capability frames.</summary>
+    internal PeerPermissions RemotePermissions { get; set; }
 
     internal bool SupportsAnchoredPointer { get; set; }
 
@@ -179,6 +183,14 @@ internal sealed class PeerSession : IAsyncDisposable
             revocationQueued = false;
         }
     }
+
+    Guid IPeerSession.RemoteDeviceId => RemoteDeviceId;
+
+    bool IPeerSession.IsOutbound => IsOutbound;
+
+    PeerLicenseLease? IPeerSession.LicenseLease => LicenseLease;
+
+    Task IPeerSession.RunAsync() => RunAsync();
 
     internal Task RunAsync()
     {

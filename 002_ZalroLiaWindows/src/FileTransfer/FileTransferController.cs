@@ -539,6 +539,30 @@ internal sealed partial class FileTransferController : IAsyncDisposable
     }
 
     /// <summary>
+    /// Takes only file-transfer frames; the file clipboard and clipboard sync filter their own from
+    /// the same hub event. The payload is copied because the hub reuses its buffer, and a frame
+    /// beyond the inbound budget is refused: a dropped chunk is asked for again at commit, any
+    /// other frame gets a busy cancel.
+    /// </summary>
+    private void OnFrameReceived(Guid peerId, DataFrame frame, Guid licenseSession)
+    {
+        if (frame.Kind is not (DataFrameKind.FileManifest or DataFrameKind.FileManifestAdvanced or DataFrameKind.DirectoryManifest or
+            DataFrameKind.FileChunk or DataFrameKind.ResumeRequest or DataFrameKind.CommitResult or DataFrameKind.Cancel))
+        {
+            return;
+        }
+        if (!inboundBudget.TryAcquire(frame.Payload.Length, out var lease))
+        {
+            if (frame.Kind is not (DataFrameKind.FileChunk or DataFrameKind.Cancel))
+            {
+                SendCancel(peerId, frame.TransferId, "接收端繁忙，请稍后重新发送。", licenseSession);
+            }
+            return;
+        }
+        Track(HandleInboundFrameAsync(peerId, frame with { Payload = frame.Payload.ToArray() }, lease, lifetime.Token, licenseSession));
+    }
+
+    /// <summary>
     /// The budget lease is returned in every outcome, including when shutdown or the caller had
     /// already cancelled before handling began.
     /// </summary>
