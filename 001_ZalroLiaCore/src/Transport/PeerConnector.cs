@@ -102,7 +102,7 @@ internal sealed class PeerConnector<TSession> : IAsyncDisposable where TSession 
         foreach (var peer in settings.Peers)
         {
             // A peer that repeats another's id, device id or fingerprint is left out.
-            var copy = Copy(peer);
+            var copy = SettingsSnapshot.Capture(peer);
             if (!links.ContainsKey(copy.Id) && !Conflicts(copy)) links.Add(copy.Id, new PeerLink<TSession>(copy));
         }
     }
@@ -183,7 +183,7 @@ internal sealed class PeerConnector<TSession> : IAsyncDisposable where TSession 
     internal async Task<bool> UpsertPeerAsync(PeerSettings peer, bool reconnect, Action<Guid, PeerPermissions> permissionsChanged)
     {
         ArgumentNullException.ThrowIfNull(peer);
-        var copy = Copy(peer);
+        var copy = SettingsSnapshot.Capture(peer);
         PeerLink<TSession>? link;
         PeerSettings? previous = null;
         lock (Sync)
@@ -598,21 +598,4 @@ internal sealed class PeerConnector<TSession> : IAsyncDisposable where TSession 
         var address = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
         return address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
     }
-
-    /// <summary>The hub keeps its own copy, so a caller's later edits reach it only through UpsertPeerAsync.</summary>
-    private static PeerSettings Copy(PeerSettings peer) => new()
-    {
-        Id = peer.Id,
-        DisplayName = peer.DisplayName,
-        Host = peer.Host,
-        LastKnownAddress = peer.LastKnownAddress,
-        Port = peer.Port,
-        DataPort = peer.DataPort,
-        Enabled = peer.Enabled,
-        RemoteDeviceId = peer.RemoteDeviceId,
-        RemoteCertificateFingerprint = peer.RemoteCertificateFingerprint,
-        CertificatePairingApproved = peer.CertificatePairingApproved,
-        RestrictToLocalSubnet = peer.RestrictToLocalSubnet,
-        Permissions = peer.Permissions
-    };
 }
