@@ -123,3 +123,22 @@ internal static class Program
 		return 0;
 	}
 }
+
+/// <summary>
+/// Shows the main window, which starts its own services once loaded. With --background it opens
+/// minimized and unactivated, and hides itself to the tray when loaded.
+/// </summary>
+public partial class App : Application
+{
+	protected override void OnStartup(StartupEventArgs e)
+	{
+		base.OnStartup(e);
+		var window = new MainWindow();
+		if (e.Args.Contains("--background", StringComparer.OrdinalIgnoreCase))
+		{
+			window.ShowActivated = false;
+			window.WindowState = WindowState.Minimized;
+		}
+		window.Show();
+	}
+}

@@ -115,64 +115,11 @@ public partial class MainWindow : Window
     {
         try
         {
-            await ApplyPeerPermissionChangeAsync(peerId, requested);
+            await SchedulePeerPermissionPersistenceAsync(peerId, requested);
         }
         catch (Exception exception)
         {
             MessageBox.Show(this, exception.Message, "共享权限更新失败", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-    }
-
-    internal async Task ApplyPeerPermissionChangeAsync(Guid peerId, PeerPermissions requested)
-    {
-        var result = await permissionUpdates.ApplyAsync(
-            requested,
-            (candidateSettings, token) => SaveSettingsAsync(candidateSettings, token),
-            committedSettings =>
-            {
-                loadedSettings = committedSettings;
-                deviceWorkspace?.UpdateSettingsSnapshot(committedSettings);
-                ApplyRuntimePeerPermissions(peerId, requested);
-            },
-            permissions =>
-            {
-                // First throws if the peer has been removed from loadedSettings in the meantime.
-                var current = loadedSettings.Peers.First(peer => peer.Id == peerId);
-                return current with
-                {
-                    AllowClipboard = permissions.AllowClipboard,
-                    AllowFiles = permissions.AllowFiles,
-                    AllowRemoteInput = permissions.AllowRemoteInput,
-                    AllowRemoteCommands = permissions.AllowRemoteCommands,
-                    AllowDataTransfer = permissions.AllowDataTransfer,
-                    ReceivePolicy = permissions.ReceivePolicy,
-                };
-            });
-
-        // The save succeeded but the live session could not take all of it. The requested
-        // permissions are still pushed to every runtime component before the error is reported.
-        if (result.ApplyFailure is not null && result.Settings is not null)
-        {
-            ApplyRuntimePeerPermissions(peerId, requested);
-            throw new InvalidOperationException("共享权限已保存，但正在连接的会话无法完整应用。当前安全策略保持启用，必要时请重新连接设备。", result.ApplyFailure);
-        }
-
-        if (result.SaveFailure is not null)
-            throw new InvalidOperationException("共享权限未提升并已恢复，请稍后重试。", result.SaveFailure);
-        // The save failed and restoring the earlier file could not be confirmed. Local state is
-        // rebuilt from the returned settings with the queue's effective permissions, and the
-        // requested permissions stay applied for this run.
-        if (result.SaveRolledBack
-            && result.RollbackFailure is not null
-            && result.Settings is not null)
-        {
-            var rollbackState = SettingsSnapshot.Capture(result.Settings);
-            foreach (var peer in rollbackState.Peers)
-                peer.Permissions = permissionUpdates.EffectiveFor(peer.Id, peer.Permissions);
-            loadedSettings = rollbackState;
-            deviceWorkspace?.UpdateSettingsSnapshot(rollbackState);
-            ApplyRuntimePeerPermissions(peerId, requested);
-            throw new InvalidOperationException("共享权限保存失败且本地回滚未成功确认；安全策略对本次运行继续生效。", result.RollbackFailure);
         }
     }
 
@@ -226,7 +173,7 @@ public partial class MainWindow : Window
             // The running session is stopped before the new settings are saved; it is restarted
             // from the candidate afterwards.
             if (restartSharing)
-                await StopSessionAsync(restoreTopology: false);
+                await StopSessionAsync();
             await SaveSettingsAsync(candidate);
             persisted = true;
             loadedSettings = candidate;
@@ -237,7 +184,7 @@ public partial class MainWindow : Window
             }
             ConfigurePreferencesHotkeys();
             if (restartSharing)
-                await StartSessionAsync(startup: true, startupSnapshot: candidate);
+                await StartSessionAsync(true, candidate);
             else
                 await RestartDiscoveryAsync();
             deviceWorkspace?.UpdateSettingsSnapshot(loadedSettings);
@@ -251,7 +198,7 @@ public partial class MainWindow : Window
             try
             {
                 if (transportHub is not null)
-                    await StopSessionAsync(restoreTopology: false);
+                    await StopSessionAsync();
             }
             catch (Exception rollback) { rollbackFailures.Add(rollback); }
             // Memory is restored even when the candidate was never saved; disk is rewritten only
@@ -275,7 +222,7 @@ public partial class MainWindow : Window
             try
             {
                 if (restartSharing)
-                    await StartSessionAsync(startup: true, startupSnapshot: previous);
+                    await StartSessionAsync(true, previous);
                 else
                     await RestartDiscoveryAsync();
             }
@@ -399,7 +346,7 @@ public partial class MainWindow : Window
         if (loadedSettings.Peers.Any(peer =>
                 (peer.RemoteDeviceId == device.DeviceId
                     && !string.IsNullOrWhiteSpace(peer.RemoteCertificateFingerprint))
-                || peer.Address.Equals(device.Address)) ||
+                || System.Net.IPAddress.TryParse(peer.LastKnownAddress, out var known) && known.Equals(device.Address)) ||
             sharedCodeProbes.ContainsKey(device.DeviceId))
             return;
         // At most two probes may be in the dictionary at once, and each device waits
@@ -497,8 +444,8 @@ public partial class MainWindow : Window
                     await SaveSettingsAsync(previous);
                     if (transportHub is not null)
                     {
-                        await StopSessionAsync(restoreTopology: false);
-                        await StartSessionAsync(startup: true, startupSnapshot: previous);
+                        await StopSessionAsync();
+                        await StartSessionAsync(true, previous);
                     }
                     ReloadPairedWorkspace();
                     throw;
@@ -522,14 +469,14 @@ public partial class MainWindow : Window
             new ZalroLia.Core.Updates.UpdateCheckClient(),
             version,
             loadedSettings,
-            PersistUpdatePreferencesAsync,
+            (enabled, attempt, token) => SaveUpdatePreferencesAsync(token, enabled, attempt),
             canPersist);
         updateController = check;
         var download = new UpdateDownloadController(
             new InstallerUpdateWorkflow(),
             new Version(version.Major, version.Minor, version.Build),
             loadedSettings.AutoDownloadUpdates,
-            PersistDownloadPreferenceAsync,
+            SetAutodownloadUpdatesAsync,
             canPersist);
         updateDownloads = download;
         check.Changed += UpdateCheckChanged;
@@ -541,7 +488,7 @@ public partial class MainWindow : Window
             Interval = TimeSpan.FromHours(1),
         };
         updateTimer = timer;
-        timer.Tick += async (_, _) => await check.CheckAsync();
+        timer.Tick += async (_, _) => await check.CheckAsync(false);
         timer.Start();
         // On close the hourly timer stops and both controllers are unsubscribed and disposed.
         Closed += (_, _) =>

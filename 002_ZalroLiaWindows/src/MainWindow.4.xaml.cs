@@ -8,9 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ZalroLia.Core.Configuration;
-using ZalroLia.Core.Discovery;
 using ZalroLia.Core.FileTransfer;
-using ZalroLia.Core.Interop;
 using ZalroLia.Core.Licensing;
 using ZalroLia.Core.Networking;
 using ZalroLia.Core.Session;
@@ -180,7 +178,7 @@ public partial class MainWindow : Window
             {
                 await HideForScreenCaptureAsync(0);
                 ScreenshotRegionSelectionWindow.Edit(await ScreenCaptureService.CaptureVirtualDesktopImageAsync(),
-                    previewOnly: true, useSampleImage: true);
+                    canSendImage: false, canSendFile: false);
                 // The application exits once Edit returns.
                 Application.Current.Shutdown();
             });
@@ -341,7 +339,7 @@ public partial class MainWindow : Window
             coordinator.RemoteLockRequested += Coordinator_RemoteLockRequested;
             coordinator.IncomingControlStateChanged +=
                 Coordinator_IncomingControlStateChanged;
-            coordinator.TopologyUpdateReceived += Coordinator_TopologyUpdateReceived;
+            coordinator.TopologyUpdateReceived += Coordinator_PortalRevisionReceived;
             // All coordinator and transport handlers are attached before anything starts, so no
             // early event is missed. The transport starts before discovery restarts and before the
             // coordinator starts.
@@ -540,7 +538,7 @@ public partial class MainWindow : Window
         fileTransferController is not null &&
         dataHub is not null &&
         loadedSettings.Peers.Any(peer => peer.Enabled &&
-            peer.Permissions.HasFlag(PeerPermissions.FileTransfer) &&
+            peer.Permissions.HasFlag(PeerPermissions.FileSend) &&
             dataHub.IsConnected(peer.Id));
 
     private async Task HandleNativeFileDropAsync(IReadOnlyList<string> paths)
@@ -596,7 +594,7 @@ public partial class MainWindow : Window
             // hub. StartBroadcast may still refuse, for example while keys or buttons are held.
             Guid[] targets = loadedSettings.Peers
                 .Where(peer => peer.Enabled &&
-                    peer.Permissions.HasFlag(PeerPermissions.Input) &&
+                    peer.Permissions.HasFlag(PeerPermissions.ControlRemote) &&
                     transportHub.IsConnected(peer.Id))
                 .Select(peer => peer.Id)
                 .ToArray();

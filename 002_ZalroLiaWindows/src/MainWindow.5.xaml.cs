@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         // send input and connected.
         if (coordinator is null || transportHub is null || coordinator.State != ControlState.Remote) return;
         var peers = loadedSettings.Peers
-            .Where(peer => peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.SendInput) && transportHub.IsConnected(peer.Id))
+            .Where(peer => peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.ControlRemote) && transportHub.IsConnected(peer.Id))
             .ToArray();
         if (peers.Length == 0) return;
         // A previous peer that is missing from the list gives -1, so the switch wraps to the first
@@ -451,8 +451,8 @@ public partial class MainWindow : Window
             // hotkey manager is started from the current peer count.
             if (!changed) return;
             loadedSettings = SettingsNormalizer.Normalize(latest);
-            RestartHotkeys();
-            RetireUnavailableCatalogCredentials("hotkeys stopped");
+            ConfigureHotkeys();
+            RetireUnavailableCatalogCredentials();
             await SaveSettingsAsync(loadedSettings);
         });
     }
@@ -478,15 +478,13 @@ public partial class MainWindow : Window
             {
                 // A peer record carrying this device's own DeviceId is dropped, together with the
                 // portals that target it.
-                if (candidate.DeviceId == latest.DeviceId) selfRecord = candidate;
+                if (candidate.RemoteDeviceId == latest.DeviceId) selfRecord = candidate;
                 if (candidate.Id == peerId) matchingPeer = candidate;
             }
             if (selfRecord is not null)
             {
-                latest.DeviceId = selfRecord.DeviceId;
-                latest.DisplayName = selfRecord.DisplayName;
                 latest.Peers = latest.Peers.Where(candidate => candidate != selfRecord).ToList();
-                latest.Portals = latest.Portals.Where(candidate => candidate.TargetPeerId != selfRecord.DeviceId).ToList();
+                latest.Portals = latest.Portals.Where(candidate => candidate.TargetPeerId != selfRecord.Id).ToList();
             }
             // Unknown peer: only the self-record cleanup is kept. The data hub is rebuilt so it
             // starts from the trimmed peer list.
@@ -534,8 +532,6 @@ public partial class MainWindow : Window
             }
 
             bool topologyChanged = selfRecord is not null;
-            // A topology observation is recorded only when a self record was removed.
-            if (topologyChanged) latest.Topology.RecordObservation(latest, DateTimeOffset.UtcNow);
             loadedSettings = SettingsNormalizer.Normalize(latest);
             RetireUnavailableCatalogCredentials();
 
@@ -579,9 +575,9 @@ public partial class MainWindow : Window
         set => settingsSaveOverride = value;
     }
 
-    private async Task SaveSettingsAsync(AppSettings settings)
+    private async Task SaveSettingsAsync(AppSettings settings, CancellationToken token = default)
     {
-        await settingsSaveGate.WaitAsync();
+        await settingsSaveGate.WaitAsync(token);
         try
         {
             // The override replaces the store but still runs under the same gate.

@@ -7,18 +7,13 @@ using ZalroLia.Core;
 using ZalroLia.Core.Protocol;
 using ZalroLia.Core.Security;
 using ZalroLia.Core.DataTransfer;
-using ZalroLia.Core.Pairing;
 using ZalroLia.Core.Session;
 using ZalroLia.Core.Transport;
-using ZalroLia.Windows.Access;
-using ZalroLia.Windows.Application;
 using ZalroLia.Windows.ClipboardSync;
-using ZalroLia.Windows.DataTransfer;
 using ZalroLia.Windows.FileTransfer;
 using ZalroLia.Windows.Input;
 using ZalroLia.Windows.Interop;
 using ZalroLia.Windows.Networking;
-using ZalroLia.Windows.Sessions;
 using ZalroLia.Windows.SystemIntegration;
 using ZalroLia.Windows.Updates;
 using System.Net.NetworkInformation;
@@ -72,7 +67,7 @@ public partial class MainWindow : System.Windows.Window
 	/// Tears everything down in dependency order. Retaining management is honoured only when a
 	/// transport exists and the licence is revoked; the transport and identity then stay alive.
 	/// </summary>
-	private async Task StopRuntimeAsync(bool keepRevocationManagement = false)
+	private async Task StopSessionCoreAsync(bool keepRevocationManagement = false)
 	{
 		keepRevocationManagement = keepRevocationManagement
 			&& transportHub is not null
@@ -178,7 +173,7 @@ public partial class MainWindow : System.Windows.Window
 			inputCoordinator.ReverseFileDragRequested -= Coordinator_ReverseFileDragRequested;
 			inputCoordinator.RemoteLockRequested -= Coordinator_RemoteLockRequested;
 			inputCoordinator.IncomingControlStateChanged -= Coordinator_IncomingControlStateChanged;
-			inputCoordinator.TopologyUpdateReceived -= Coordinator_TopologyUpdateReceived;
+			inputCoordinator.TopologyUpdateReceived -= Coordinator_PortalRevisionReceived;
 			inputCoordinator.Dispose();
 			// Passing only the continuous flag drops any display or system requirement this thread
 			// set earlier.

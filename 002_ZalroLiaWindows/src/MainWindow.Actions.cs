@@ -13,19 +13,15 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using ZalroLia.Core.Configuration;
 using ZalroLia.Core.DataTransfer;
-using ZalroLia.Core.Input;
 using ZalroLia.Core.Networking;
-using ZalroLia.Core.PortalArrangement;
 using ZalroLia.Core.Protocol;
 using ZalroLia.Core.Transport;
 using ZalroLia.Windows.ClipboardSync;
 using ZalroLia.Windows.Configuration;
 using ZalroLia.Windows.Input;
 using ZalroLia.Windows.Interop;
-using ZalroLia.Windows.Localization;
 using ZalroLia.Windows.Networking;
 using ZalroLia.Windows.SystemIntegration;
-using CoreDisplayInfo = ZalroLia.Core.PortalArrangement.DisplayInfo;
 
 namespace ZalroLia.Windows;
 
@@ -225,7 +221,7 @@ public partial class MainWindow
     private PeerSettings? ResolveScreenshotImageTarget() {
         var hub = dataHub;
         var connected = loadedSettings.Peers.Where(peer =>
-            peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.ClipboardWrite) &&
+            peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.SendClipboardImage) &&
             hub?.IsConnected(peer.Id) == true).ToArray();
         var preferredId = coordinator?.ActiveOutgoingPeerId ?? lastHotkeyPeerId;
         return connected.FirstOrDefault(peer => peer.Id == preferredId) ??
@@ -329,7 +325,7 @@ public partial class MainWindow
             // sharingStopped.
             if (restartSharing && requiresRestart) {
                 // Destroy the old network identity before publishing the new configuration.
-                await StopSessionAsync(recoverSession: false);
+                await StopSessionAsync();
                 sharingStopped = true;
             }
             await SaveSettingsAsync(candidate);
@@ -343,7 +339,7 @@ public partial class MainWindow
                 await RestartDiscoveryAsync();
                 ConfigureHotkeys();
                 if (restartSharing) {
-                    await StartSessionAsync(restoreState: true, candidate);
+                    await StartSessionAsync(true, candidate);
                 }
             } else {
                 // Remembered so the rollback knows the live session may already hold part of the
@@ -372,12 +368,12 @@ public partial class MainWindow
                     (candidatePersisted && requiresRestart) ||
                     (candidatePersisted && runtimeApplyAttempted)) {
                     if (transportHub is not null) {
-                        await StopSessionAsync(recoverSession: false);
+                        await StopSessionAsync();
                     }
                     await RestartDiscoveryAsync();
                     ConfigureHotkeys();
                     if (restartSharing) {
-                        await StartSessionAsync(restoreState: true, previous);
+                        await StartSessionAsync(true, previous);
                     }
                 } else if (candidatePersisted) {
                     coordinator?.ApplyPeerConfiguration(previous.Peers, previous.Portals);
@@ -565,8 +561,7 @@ public partial class MainWindow
                     await Dispatcher.InvokeAsync(() => {
                         var settings = SettingsSnapshot.Capture(loadedSettings);
                         StartDiscovery(settings);
-                        var peers = settings.Peers.Where(peer => peer.Enabled && peer.RemoteDeviceId is null).ToArray();
-                        StartInteractivePairing(settings, discoveryService, peers);
+                        StartInteractivePairing(settings, discoveryService!);
                     });
                 }
                 // Checked again because the dispatcher hop above may have let a newer request

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using ZalroLia.Core.Configuration;
 using ZalroLia.Core.DataTransfer;
-using ZalroLia.Core.Input;
 using ZalroLia.Core.Licensing;
 using ZalroLia.Core.Networking;
 using ZalroLia.Core.Protocol;
@@ -44,7 +43,7 @@ public partial class MainWindow
     private RevocationCheckController? revocationChecks;
     private bool localSettingsAutoSaveReady;
     private int localSettingsLoadingDepth;
-    private LocalSettingsUpdateQueue? localSettingsUpdates;
+    private DebouncedConfigurationUpdateQueue<LocalSettingsDraft>? localSettingsUpdates;
     private DebouncedConfigurationUpdateQueue<string>? pairingCodeUpdates;
     private bool firstRunDiscoveryPromptActive;
     private InteractivePairingService? interactivePairing;
@@ -248,7 +247,7 @@ public partial class MainWindow
                 }
                 var device = loadedSettings.Peers.FirstOrDefault(p => p.Id == peerId)?.DisplayName ?? "已选择设备";
                 fileDragIndicator?.Close();
-                fileDragIndicator = new FileDragIndicatorWindow(this, normalizedX, normalizedY, device);
+                fileDragIndicator = new FileDragIndicatorWindow { Owner = this, Title = device };
                 fileDragIndicator.Show();
                 var paths = await DragDropMethods.DrainFileDragPathsAsync(
                     this,
@@ -328,7 +327,7 @@ public partial class MainWindow
             && offer.LicenseSession != Guid.Empty
             && dataHub?.IsPaidSessionActive(offer.PeerId, offer.LicenseSession) == true
             && peer is { Enabled: true }
-            && peer.Permissions.HasFlag(PeerPermissions.FileTransfer)
+            && peer.Permissions.HasFlag(PeerPermissions.FileReceive)
             && peer.RemoteDeviceId == offer.RemoteDeviceId
             && string.Equals(peer.RemoteCertificateFingerprint, offer.CertificateFingerprint, StringComparison.OrdinalIgnoreCase);
     }
@@ -398,7 +397,7 @@ public partial class MainWindow
             TransportStatusTextBlock.Text = "本机运行身份与持久身份不同，正在保留配置完整重开……";
             // The session is stopped before the new instance starts. On any failure the window is
             // re-enabled and the error rethrown to the caller.
-            await StopSessionAsync(shutdown: false);
+            await StopSessionAsync();
             using Process restarted = Process.Start(restartPlan) ?? throw new InvalidOperationException("无法启动身份重开实例。");
             // Set before Close so the close is handled as an exit.
             exitRequested = true;
@@ -446,6 +445,7 @@ public partial class MainWindow
             revocationChecks = new RevocationCheckController(new LicenseRevocationClient(), licenseRuntime.ApplyRevocations);
             revocationChecks.Start();
         }
+        licenseRuntime.RevocationsChanged += () => Dispatcher.InvokeAsync(UpdateLicenseMaintenanceAsync);
         Closed += (_, _) => { revocationChecks?.Dispose(); licenseTimer.Stop(); licenseRuntime?.Dispose(); };
     }
 
@@ -501,7 +501,7 @@ public partial class MainWindow
     private void EnableLocalSettingsAutoSave()
     {
         // The queues are created once and reused. CancelLocalSettingsAutoSave disposes them.
-        localSettingsUpdates ??= new LocalSettingsUpdateQueue(
+        localSettingsUpdates ??= new DebouncedConfigurationUpdateQueue<LocalSettingsDraft>(
             PersistLocalSettingsAsync,
             _ => TransportStatusTextBlock.Text = "本机设置保存失败，草稿已保留；请修改后重试。");
         pairingCodeUpdates ??= new DebouncedConfigurationUpdateQueue<string>(

@@ -392,16 +392,16 @@ public partial class DeviceWorkspaceControl : UserControl
         WithEditorEventsSuppressed(() =>
         {
             var peer = item.Peer;
-            SendInputCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.SendInput);
-            ReceiveInputCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.ReceiveInput);
+            SendInputCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.ControlRemote);
+            ReceiveInputCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.ReceiveControl);
             // Either clipboard flag shows the box as checked. BuildPermissions sets both flags, so
             // a peer with only the text flag also gains the image flag on its next permission
             // change.
             SendClipboardCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.SendClipboardText) || peer.Permissions.HasFlag(PeerPermissions.SendClipboardImage);
             ReceiveClipboardCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.ReceiveClipboardText) || peer.Permissions.HasFlag(PeerPermissions.ReceiveClipboardImage);
-            SendFilesCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.SendFiles);
-            ReceiveFilesCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.ReceiveFiles);
-            RemoteLockCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.RemoteLock);
+            SendFilesCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.FileSend);
+            ReceiveFilesCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.FileReceive);
+            RemoteLockCheck.IsChecked = peer.Permissions.HasFlag(PeerPermissions.LockRemote);
             EnabledCheck.IsChecked = peer.Enabled;
             RestrictSubnetCheck.IsChecked = peer.RestrictToLocalSubnet;
         });
@@ -687,13 +687,13 @@ public partial class DeviceWorkspaceControl : UserControl
     PeerPermissions BuildPermissions()
     {
         var permissions = PeerPermissions.None;
-        if (SendInputCheck.IsChecked == true) permissions |= PeerPermissions.SendInput;
-        if (ReceiveInputCheck.IsChecked == true) permissions |= PeerPermissions.ReceiveInput;
+        if (SendInputCheck.IsChecked == true) permissions |= PeerPermissions.ControlRemote;
+        if (ReceiveInputCheck.IsChecked == true) permissions |= PeerPermissions.ReceiveControl;
         if (SendClipboardCheck.IsChecked == true) permissions |= PeerPermissions.SendClipboardText | PeerPermissions.SendClipboardImage;
         if (ReceiveClipboardCheck.IsChecked == true) permissions |= PeerPermissions.ReceiveClipboardText | PeerPermissions.ReceiveClipboardImage;
-        if (SendFilesCheck.IsChecked == true) permissions |= PeerPermissions.SendFiles;
-        if (ReceiveFilesCheck.IsChecked == true) permissions |= PeerPermissions.ReceiveFiles;
-        if (RemoteLockCheck.IsChecked == true) permissions |= PeerPermissions.RemoteLock;
+        if (SendFilesCheck.IsChecked == true) permissions |= PeerPermissions.FileSend;
+        if (ReceiveFilesCheck.IsChecked == true) permissions |= PeerPermissions.FileReceive;
+        if (RemoteLockCheck.IsChecked == true) permissions |= PeerPermissions.LockRemote;
         return permissions;
     }
 

@@ -90,9 +90,13 @@ internal sealed class DiagnosticsRecorder
         Append("Control", state.ToString(), null);
     }
 
-    internal void RecordAction(string action, bool succeeded)
+    /// <summary>
+    /// The detail is for the caller's own message; it is not recorded, so the export holds no free
+    /// text.
+    /// </summary>
+    internal void RecordAction(string action, bool success = true, string? detail = null)
     {
-        var result = succeeded ? "Succeeded" : "Failed";
+        var result = success ? "Succeeded" : "Failed";
         Increment($"Action.{action}.{result}");
         Append("Action", $"{action}.{result}", null);
     }

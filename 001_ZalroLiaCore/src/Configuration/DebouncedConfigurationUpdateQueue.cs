@@ -1,29 +1,30 @@
 namespace ZalroLia.Core.Configuration;
 
 /// <summary>
-/// Saves the main page's local settings after typing pauses. A newer draft replaces a waiting one,
-/// and one save runs at a time. Awaits keep the caller's context, so persist and onFailure run on
-/// the UI thread that scheduled them. The returned task never faults: failures go to onFailure.
+/// Saves a setting typed on the main page (the local settings draft, the pairing code) after typing
+/// pauses, or at once when asked. A newer value replaces a waiting one, and one save runs at a time.
+/// Awaits keep the caller's context, so persist and onFailure run on the UI thread that scheduled
+/// them. The returned task never faults: failures go to onFailure.
 /// </summary>
-public sealed class LocalSettingsUpdateQueue : IDisposable
+public sealed class DebouncedConfigurationUpdateQueue<T> : IDisposable
 {
     private static readonly TimeSpan Delay = TimeSpan.FromMilliseconds(500);
-    private readonly Func<LocalSettingsDraft, CancellationToken, Task> persist;
+    private readonly Func<T, CancellationToken, Task> persist;
     private readonly Action<Exception> onFailure;
     private readonly SemaphoreSlim writer = new(1, 1);
     private readonly object sync = new();
     private CancellationTokenSource? pending;
     private bool disposed;
 
-    public LocalSettingsUpdateQueue(Func<LocalSettingsDraft, CancellationToken, Task> persist, Action<Exception> onFailure)
+    public DebouncedConfigurationUpdateQueue(Func<T, CancellationToken, Task> persist, Action<Exception> onFailure)
     {
         this.persist = persist ?? throw new ArgumentNullException(nameof(persist));
         this.onFailure = onFailure ?? throw new ArgumentNullException(nameof(onFailure));
     }
 
-    public async Task ScheduleAsync(LocalSettingsDraft draft)
+    /// <summary>With immediate the value is saved without waiting for the pause.</summary>
+    public async Task ScheduleAsync(T value, bool immediate = false)
     {
-        ArgumentNullException.ThrowIfNull(draft);
         CancellationTokenSource current;
         lock (sync)
         {
@@ -34,14 +35,14 @@ public sealed class LocalSettingsUpdateQueue : IDisposable
 
         try
         {
-            await Task.Delay(Delay, current.Token);
+            if (!immediate) await Task.Delay(Delay, current.Token);
             await writer.WaitAsync(current.Token);
-            try { await persist(draft, current.Token); }
+            try { await persist(value, current.Token); }
             finally { writer.Release(); }
         }
         catch (OperationCanceledException) when (current.IsCancellationRequested)
         {
-            // Replaced by a newer draft, cancelled or disposed.
+            // Replaced by a newer value, cancelled or disposed.
         }
         catch (Exception exception)
         {
@@ -57,7 +58,7 @@ public sealed class LocalSettingsUpdateQueue : IDisposable
         }
     }
 
-    /// <summary>Drops the waiting draft and cancels a save in progress.</summary>
+    /// <summary>Drops the waiting value and cancels a save in progress.</summary>
     public void CancelPending()
     {
         lock (sync)
