@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             {
                 await HideForScreenCaptureAsync(0);
                 ScreenshotRegionSelectionWindow.Edit(await ScreenCaptureService.CaptureVirtualDesktopImageAsync(),
-                    canSendImage: false, canSendFile: false);
+                    previewOnly: true, useSampleImage: true);
                 // The application exits once Edit returns.
                 Application.Current.Shutdown();
             });

@@ -247,7 +247,7 @@ public partial class MainWindow
                 }
                 var device = loadedSettings.Peers.FirstOrDefault(p => p.Id == peerId)?.DisplayName ?? "已选择设备";
                 fileDragIndicator?.Close();
-                fileDragIndicator = new FileDragIndicatorWindow { Owner = this, Title = device };
+                fileDragIndicator = new FileDragIndicatorWindow(this, normalizedX, normalizedY, device);
                 fileDragIndicator.Show();
                 var paths = await DragDropMethods.DrainFileDragPathsAsync(
                     this,

@@ -1,10 +1,9 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using ZalroLia.Core.Licensing;
 
 namespace ZalroLia.Core.Tests;
 
-public sealed class LicensingTests
+public sealed partial class LicensingTests
 {
     [Fact]
     public void SelfTrialStartsOnceAndSurvivesRestart()
@@ -51,37 +50,5 @@ public sealed class LicensingTests
         Assert.Throws<CryptographicException>(() => engine.Import(envelope));
         Assert.Equal(LicenseStatus.Unlicensed, engine.GetSnapshot().Status);
         Assert.Null(states.Load());
-    }
-
-    internal sealed class TestDeviceKey : IDeviceLicenseKey, IDisposable
-    {
-        private readonly RSA rsa = RSA.Create(2048);
-
-        public TestDeviceKey()
-        {
-            byte[] spki = rsa.ExportSubjectPublicKeyInfo();
-            Member = new LicenseMember(LicensePolicy.Hash(spki), Convert.ToBase64String(spki), "RSA2048-SHA256", BindingAssurance.Software);
-        }
-
-        public LicenseMember Member { get; }
-
-        public byte[] Sign(ReadOnlySpan<byte> data) => rsa.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-
-        public void Dispose() => rsa.Dispose();
-    }
-
-    /// <summary>Keeps the JSON that the Windows stores write, so a reload goes through LicenseJson.</summary>
-    internal sealed class StateStore : ILicenseStateStore
-    {
-        private byte[]? json;
-        public LicensePersistentState? Load() => json is null ? null : LicenseJson.Read<LicensePersistentState>(json, 256 * 1024);
-        public void Save(LicensePersistentState state) => json = JsonSerializer.SerializeToUtf8Bytes(state, LicenseJson.Options);
-    }
-
-    internal sealed class TrialStore : ISelfTrialStore
-    {
-        private byte[]? json;
-        public SelfTrialState? Load() => json is null ? null : LicenseJson.Read<SelfTrialState>(json, 8192);
-        public void Save(SelfTrialState state) => json = JsonSerializer.SerializeToUtf8Bytes(state, LicenseJson.Options);
     }
 }

@@ -26,7 +26,13 @@ public enum DataFrameKind : ushort
     /// <summary>文件剪贴板拉取请求：提供 ID（16 字节）+ 清单 SHA-256（32 字节）。</summary>
     FileClipboardRequest = 18,
     /// <summary>撤回文件剪贴板提供。</summary>
-    FileClipboardCancel = 19
+    FileClipboardCancel = 19,
+    /// <summary>剪贴板清单（负载为 ClipboardTransferManifest 的 JSON），其后的剪贴板分块共用同一传输 ID。</summary>
+    ClipboardManifest = 20,
+    /// <summary>剪贴板数据包的一个分块，ChunkIndex/ChunkCount 与清单一致。</summary>
+    ClipboardChunk = 21,
+    /// <summary>控制端索取剪贴板（负载为 4 字节大端控制代次）；应答以同一传输 ID 发出。</summary>
+    ClipboardRequest = 22
 }
 
 /// <summary>对 DataFrame.Flags 的取值；用常量以便与 uint 直接比较和按位测试。</summary>

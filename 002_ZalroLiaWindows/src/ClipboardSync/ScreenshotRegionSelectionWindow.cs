@@ -108,13 +108,29 @@ internal sealed class ScreenshotRegionSelectionWindow : Window
     }
 
     /// <summary>
-    /// Returns null when the user cancels.
+    /// Returns null when the user cancels. A preview offers neither send; a sample image stands in
+    /// for the captured desktop, so the editor can be shown without the user's screen.
     /// </summary>
-    internal static ScreenshotEditResult? Edit(ScreenshotCaptureResult source, bool canSendImage, bool canSendFile)
+    internal static ScreenshotEditResult? Edit(ScreenshotCaptureResult source, bool canSendImage = false, bool canSendFile = false,
+        bool previewOnly = false, bool useSampleImage = false)
     {
-        var window = new ScreenshotRegionSelectionWindow(source, canSendImage, canSendFile);
+        var window = new ScreenshotRegionSelectionWindow(useSampleImage ? SampleImage(source.Bounds) : source,
+            canSendImage && !previewOnly, canSendFile && !previewOnly);
         window.ShowDialog();
         return window.result;
+    }
+
+    private static ScreenshotCaptureResult SampleImage(Rectangle bounds)
+    {
+        using var bitmap = new System.Drawing.Bitmap(bounds.Width, bounds.Height);
+        using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+        {
+            graphics.Clear(System.Drawing.Color.FromArgb(32, 58, 94));
+            graphics.FillRectangle(System.Drawing.Brushes.WhiteSmoke, bounds.Width / 6, bounds.Height / 6, bounds.Width / 2, bounds.Height / 2);
+        }
+        using var stream = new MemoryStream();
+        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+        return new ScreenshotCaptureResult(bounds, stream.ToArray());
     }
 
     private Border CreateModeToolbar()

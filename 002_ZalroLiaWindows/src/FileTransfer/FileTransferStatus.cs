@@ -1,20 +1,6 @@
 namespace ZalroLia.Windows.FileTransfer;
 
-// Temporary stand-ins for issue 12's types, shaped as FileTransferController uses them.
-internal sealed record IncomingFileOffer(
-    Guid TransferId,
-    Guid PeerId,
-    string PeerDisplayName,
-    string DisplayName,
-    long TotalBytes,
-    int FileCount,
-    int DirectoryCount,
-    IReadOnlyList<string> Files,
-    string? DropTarget,
-    Guid LicenseSession,
-    Guid RemoteDeviceId,
-    string CertificateFingerprint);
-
+/// <summary>One progress or outcome report of a transfer, in either direction.</summary>
 internal sealed record FileTransferStatus(
     Guid TransferId,
     Guid PeerId,
@@ -33,11 +19,14 @@ internal enum FileTransferPhase
     Completed,
     Cancelled,
     Rejected,
-    Failed
+    Failed,
+    Discarded
 }
 
 internal enum FileTransferPurpose
 {
+    /// <summary>Files sent on purpose: a button, a drop or a drag across the screen edge.</summary>
     Direct,
+    /// <summary>Files pulled by a paste on the peer.</summary>
     ClipboardPull
 }
