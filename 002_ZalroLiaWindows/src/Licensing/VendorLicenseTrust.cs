@@ -1,6 +1,5 @@
 using System.IO;
 using System.Collections.Immutable;
-using System.IO;
 using System.Security.Cryptography;
 using ZalroLia.Core.Licensing;
 
