@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using ZalroLia.Core.Licensing;
 using ZalroLia.Windows.Licensing;
+using static ZalroLia.Core.Tests.LicensingTests;
 
 namespace ZalroLia.Windows.Tests;
 
@@ -51,36 +52,5 @@ public sealed class LicensingTests
         var revoked = LicensePresentation.Create(new LicenseSnapshot(LicenseStatus.Revoked, 1, null, "此授权已被发行方撤销。"));
         Assert.Equal("此授权已取消", revoked.State);
         Assert.Contains("付费功能：已停止（此授权已取消）", revoked.Details);
-    }
-
-    private sealed class TestDeviceKey : IDeviceLicenseKey, IDisposable
-    {
-        private readonly RSA rsa = RSA.Create(2048);
-
-        public TestDeviceKey()
-        {
-            byte[] spki = rsa.ExportSubjectPublicKeyInfo();
-            Member = new LicenseMember(LicensePolicy.Hash(spki), Convert.ToBase64String(spki), "RSA2048-SHA256", BindingAssurance.Software);
-        }
-
-        public LicenseMember Member { get; }
-
-        public byte[] Sign(ReadOnlySpan<byte> data) => rsa.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-
-        public void Dispose() => rsa.Dispose();
-    }
-
-    private sealed class StateStore : ILicenseStateStore
-    {
-        private LicensePersistentState? state;
-        public LicensePersistentState? Load() => state;
-        public void Save(LicensePersistentState value) => state = value;
-    }
-
-    private sealed class TrialStore : ISelfTrialStore
-    {
-        private SelfTrialState? state;
-        public SelfTrialState? Load() => state;
-        public void Save(SelfTrialState value) => state = value;
     }
 }
