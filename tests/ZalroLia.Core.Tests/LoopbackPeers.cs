@@ -166,3 +166,19 @@ public sealed partial class LicensingTests
         public void Save(SelfTrialState state) => json = JsonSerializer.SerializeToUtf8Bytes(state, LicenseJson.Options);
     }
 }
+
+internal static class LoopbackWebsite
+{
+    /// <summary>
+    /// UpdateEndpoints reads ZALROLIA_WEBSITE once, so a free loopback port is chosen when the
+    /// test assembly loads; the update tests of an assembly run one after another and each serves it.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointWebsiteAtLoopback()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Environment.SetEnvironmentVariable("ZALROLIA_WEBSITE", $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
+        probe.Stop();
+    }
+}

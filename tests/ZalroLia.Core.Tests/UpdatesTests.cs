@@ -50,19 +50,6 @@ public sealed class UpdatesTests
         Assert.Equal("signed list", await client.CheckAsync(CancellationToken.None));
     }
 
-    /// <summary>
-    /// UpdateEndpoints reads ZALROLIA_WEBSITE once, so a free loopback port is chosen when the
-    /// assembly loads; this class's tests run one after another and each serves it in turn.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void PointWebsiteAtLoopback()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Environment.SetEnvironmentVariable("ZALROLIA_WEBSITE", $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
-    }
-
     private static HttpListener Serve(string path, string body)
     {
         var listener = new HttpListener();

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using ZalroLia.Core.Configuration;
 using ZalroLia.Core.Updates;
 using ZalroLia.Windows.Updates;
@@ -20,15 +18,5 @@ public sealed class UpdatesTests
         await check.CheckAsync(true);
         Assert.Null(check.State.Available);
         Assert.Equal("当前已是最新版本（官网未提供更高版本）。", check.State.Message);
-    }
-
-    /// <summary>UpdateEndpoints reads ZALROLIA_WEBSITE once: a free loopback port is set before.</summary>
-    [ModuleInitializer]
-    internal static void PointWebsiteAtLoopback()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Environment.SetEnvironmentVariable("ZALROLIA_WEBSITE", $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
     }
 }
