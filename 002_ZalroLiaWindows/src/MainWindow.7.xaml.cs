@@ -390,12 +390,17 @@ public partial class MainWindow
             UpdateCommandActionState();
         });
 
-    /// <summary>The lock request already passed the coordinator's LockRemote check.</summary>
+    /// <summary>
+    /// The request passed the coordinator's LockRemote check; the lock queued here still runs only
+    /// if that coordinator is the active one and the peer keeps the grant.
+    /// </summary>
     private void Coordinator_RemoteLockRequested(Guid peerId)
     {
         diagnostics.RecordAction("RemoteLockRequested");
+        InputCoordinator? origin = coordinator;
         Dispatcher.BeginInvoke(() =>
         {
+            if (origin is null || !InputCoordinator.AllowsQueuedRemoteLock(coordinator, origin, peerId)) return;
             if (!NativeMethods.LockWorkStation())
                 Coordinator_InputFaulted($"无法锁定本机（Win32 {Marshal.GetLastWin32Error()}）。");
         });
@@ -442,7 +447,7 @@ public partial class MainWindow
             IReadOnlyList<string> paths = [];
             try
             {
-                if (prefetchedFileDragPaths is { } pending) paths = await pending;
+                paths = await DragDropMethods.DrainFileDragPathsAsync(this, prefetchedFileDragPaths, prefetchedFileDragSourceWindow);
             }
             catch (Exception exception)
             {
@@ -467,7 +472,7 @@ public partial class MainWindow
         DispatchGuarded("反向拖放文件", async () =>
         {
             InputCoordinator? current = coordinator;
-            if (current is null) return;
+            if (current is null || !current.IsCurrentReverseFileDragRequest(request)) return;
             IReadOnlyList<string> paths = fileTransferController is null ? [] : await ExplorerFileDragResolver.GetSelectedPathsAsync();
             if (!ReferenceEquals(coordinator, current)) return;
             if (paths.Count == 0 || !current.CompleteReverseFileDragProbe(request, paths.Count))

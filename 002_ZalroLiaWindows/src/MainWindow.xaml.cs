@@ -231,6 +231,7 @@ public partial class MainWindow
     private void Coordinator_FileDragDropRequested(InputCoordinator sourceCoordinator, Guid peerId, int generation, int normalizedX, int normalizedY)
     {
         if (Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished) return;
+        diagnostics.RecordFileDrag(FileDragDiagnosticStage.DropRequested, peerId);
         // Controller and paid-session lease are captured now, on the raising thread, so the
         // dispatched work uses the ones current when the drop happened. A null lease means no paid
         // session and the drop is rejected.
@@ -238,46 +239,45 @@ public partial class MainWindow
         DataSessionLease? lease = dataHub?.GetPaidSessionLease(peerId);
         _ = Dispatcher.BeginInvoke(async () =>
         {
+            bool accepted = false;
             try
             {
                 if (receiver is null || lease is null || !await receiver.CanReceiveFromPeerAsync(peerId))
                 {
-                    diagnostics.RecordAction("FileDropRejected", false, "本机未对该对端启用文件发送");
+                    diagnostics.RecordAction("FileDropRejected", false, "本机未对该对端启用文件接收");
                     return;
                 }
                 var device = loadedSettings.Peers.FirstOrDefault(p => p.Id == peerId)?.DisplayName ?? "已选择设备";
                 fileDragIndicator?.Close();
                 fileDragIndicator = new FileDragIndicatorWindow(this, normalizedX, normalizedY, device);
                 fileDragIndicator.Show();
-                var paths = await DragDropMethods.DrainFileDragPathsAsync(
-                    this,
-                    pathsTask: prefetchedFileDragPaths,
-                    sourceWindow: prefetchedFileDragSourceWindow);
-                // Prefetched paths are consumed exactly once. Clearing them keeps a later drop
-                // from reusing this drag's files or source window.
-                prefetchedFileDragPaths = null;
-                prefetchedFileDragSourceWindow = 0;
-                if (paths.Count == 0)
+                // The folder under the drop point, or one the user picks when there is none, is
+                // registered for this drag generation on the drop's session; the peer's offer for
+                // that generation then lands there.
+                string? directory = await FileDropTargetResolver.ResolveAsync(normalizedX, normalizedY, lease.Token)
+                    ?? ReceiveFolderPicker.Choose(this, lease.Token);
+                accepted = directory is not null && receiver.SetNextReceiveDirectory(peerId, generation, directory, lease.Session);
+                if (!accepted)
                 {
-                    fileDragIndicator.Close();
-                    TransportStatusTextBlock.Text = "系统未提供可发送的文件，请关闭管理员权限后重试。";
+                    TransportStatusTextBlock.Text = "文件：未能确定拖放文件的保存文件夹";
                     return;
                 }
-                using CancellationTokenSource cancellation = CancellationTokenSource.CreateLinkedTokenSource(lease.Token);
-                await receiver.SendDroppedPathsAsync(paths, peerId, lease, cancellation.Token);
                 diagnostics.RecordAction("FileDropCompleted", true);
             }
             catch (Exception exception) when (exception is IOException or IdentityMismatchException or OperationCanceledException)
             {
                 fileDragIndicator?.Close();
                 diagnostics.RecordAction("FileDropFailed", false, exception.Message);
-                TransportStatusTextBlock.Text = "文件发送失败：" + exception.Message;
+                TransportStatusTextBlock.Text = "文件接收失败：" + exception.Message;
             }
             finally
             {
                 // Closes the indicator on every path, including exceptions the filter above lets
                 // through.
                 fileDragIndicator?.Close();
+                // Answered on every path: the peer sends only after an acceptance and otherwise
+                // lets go at once instead of waiting out its handshake.
+                sourceCoordinator.CompleteIncomingFileDrop(peerId, generation, accepted);
             }
         });
     }

@@ -50,4 +50,38 @@ public sealed class FileTransferTests
             Directory.Delete(root, true);
         }
     }
+
+    [Fact]
+    public async Task ADropFolderRegisteredForTheDragGenerationTakesTheSendersFilesWithoutAPrompt()
+    {
+        await using var pair = new TransportTests.HubPair(trial: true);
+        await pair.ConnectDataAsync();
+        await using var sender = new FileTransferController(pair.A.Settings, pair.A.DataHub);
+        await using var receiver = new FileTransferController(pair.B.Settings, pair.B.DataHub);
+        var root = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var file = Path.Combine(root, "a.bin");
+            File.WriteAllBytes(file, RandomNumberGenerator.GetBytes(1000));
+            var drop = Directory.CreateDirectory(Path.Combine(root, "drop")).FullName;
+            var completed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            sender.StatusChanged += status => { if (status.Phase == FileTransferPhase.Completed) completed.TrySetResult(); };
+            sender.Start();
+            // No prompt is set, so an offer without a drop folder would be refused.
+            receiver.Start();
+
+            // The side under the drop registers its folder for the drag generation; the side with
+            // the files derives the same transfer id from that generation.
+            Assert.True(receiver.SetNextReceiveDirectory(pair.B.PeerId, 7, drop, pair.B.DataHub.GetPaidSessionLease(pair.B.PeerId)!.Session));
+            Assert.True(sender.TryDeriveDragTransferId(7, out var transferId));
+            await sender.SendAsync(pair.A.PeerId, [file], default, transferId);
+
+            await completed.Task.WaitAsync(TransportTests.Wait);
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(drop, "a.bin")));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
 }

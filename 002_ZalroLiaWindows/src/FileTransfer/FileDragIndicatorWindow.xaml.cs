@@ -32,13 +32,13 @@ public partial class FileDragIndicatorWindow
     }
 
     /// <summary>
-    /// A badge for a drop being sent to a peer, at a point of the virtual screen given in 0 to
-    /// 65535 on each axis. The caller shows and closes it.
+    /// A badge for a drop being received from a peer, at a point of the virtual screen given in 0
+    /// to 65535 on each axis. The caller shows and closes it.
     /// </summary>
     internal FileDragIndicatorWindow(Window owner, int normalizedX, int normalizedY, string deviceName) : this()
     {
         if (owner.IsVisible) Owner = owner;
-        CountText.Text = $"正在发送到 {deviceName}";
+        CountText.Text = $"正在接收 {deviceName} 的文件";
         Left = SystemParameters.VirtualScreenLeft + normalizedX / 65535.0 * SystemParameters.VirtualScreenWidth + 18;
         Top = SystemParameters.VirtualScreenTop + normalizedY / 65535.0 * SystemParameters.VirtualScreenHeight + 16;
     }

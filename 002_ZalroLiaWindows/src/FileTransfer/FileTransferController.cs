@@ -304,24 +304,12 @@ internal sealed partial class FileTransferController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Whether a drop may be sent to the peer now: it is enabled with FileSend, has a paid data
-    /// session and takes a save location per transfer.
+    /// Whether a drop from the peer may be received now: it is enabled with FileReceive, has a paid
+    /// data session and takes a save location per transfer.
     /// </summary>
     internal Task<bool> CanReceiveFromPeerAsync(Guid peerId) => Task.FromResult(
-        peers.TryGetValue(peerId, out var peer) && peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.FileSend) &&
+        peers.TryGetValue(peerId, out var peer) && peer.Enabled && peer.Permissions.HasFlag(PeerPermissions.FileReceive) &&
         hub.GetPaidSessionToken(peerId) is var session && session != Guid.Empty && hub.SupportsExplicitFileDestination(peerId, session));
-
-    /// <summary>Sends dropped files on the data session taken when the drop happened; a later session refuses it.</summary>
-    internal async Task SendDroppedPathsAsync(IReadOnlyList<string> paths, Guid peerId, DataSessionLease lease, CancellationToken cancellationToken)
-    {
-        if (!hub.IsPaidSessionActive(peerId, lease.Session))
-        {
-            throw new IOException("拖放时的数据通道已断开，请重新拖放。");
-        }
-        var plan = await Task.Run(() => FileTransferPlan.CreateAsync(
-            paths, settings.DeviceId, "来自 " + settings.DeviceName, cancellationToken), cancellationToken).ConfigureAwait(false);
-        await SendPlanAsync(peerId, plan, cancellationToken, lease.Session).ConfigureAwait(false);
-    }
 
     /// <summary>Sends one prepared transfer plan.</summary>
     internal async Task<Guid> SendPlanAsync(

@@ -57,8 +57,16 @@ internal sealed partial class InputCoordinator
                 IncomingFileDragStateChanged?.Invoke(true, message.Data1);
                 return;
             case MessageKind.FileDragDrop:
-                if (incomingFileDrag && IsIncomingSession(peerId, message.Data4))
-                    FileDragDropRequested?.Invoke(peerId, message.Data4, message.Data1, message.Data2);
+                if (!incomingFileDrag || !IsIncomingSession(peerId, message.Data4)) return;
+                // The drop ends the incoming drag, as a reverse drop does, so its lease cannot later
+                // cancel this generation; the answer goes back through CompleteIncomingFileDrop. The
+                // point is mapped like a pointer, from the target display onto this virtual screen.
+                incomingFileDrag = false;
+                incomingFileDragStartedAt = 0;
+                IncomingFileDragStateChanged?.Invoke(false, 0);
+                (int dropX, int dropY) = edgeDetector.MapDisplayNormalizedToVirtual(
+                    incomingTargetDisplayIndex, message.Data1, message.Data2);
+                FileDragDropRequested?.Invoke(peerId, message.Data4, dropX, dropY);
                 return;
             case MessageKind.FileDragProbe:
                 BeginIncomingReverseFileDragProbe(peerId, message.Data4);
