@@ -19,6 +19,9 @@ internal sealed class DataSession : IPeerSession
     private readonly SslStream stream;
     // 16 queued frames hold at most 8 MiB of file chunks per peer.
     private readonly Channel<DataFrame> outbound = Channel.CreateBounded<DataFrame>(new BoundedChannelOptions(16) { SingleReader = true });
+    // Small control frames handed without waiting; the send loop drains them first, so a full
+    // chunk queue never drops a cancel or a request.
+    private readonly Channel<DataFrame> control = Channel.CreateBounded<DataFrame>(new BoundedChannelOptions(16) { SingleReader = true });
     private readonly CancellationTokenSource lifetime;
     private readonly Func<long> nextSequence;
     private readonly object sync = new();
@@ -58,7 +61,7 @@ internal sealed class DataSession : IPeerSession
     /// <summary>The payload is a rented buffer that is reused once the handler returns.</summary>
     internal event Action<DataFrame>? FrameReceived;
 
-    internal bool TryEnqueue(DataFrame frame) => !Token.IsCancellationRequested && outbound.Writer.TryWrite(frame);
+    internal bool TryEnqueue(DataFrame frame) => !Token.IsCancellationRequested && control.Writer.TryWrite(frame);
 
     /// <summary>Waits for queue space; false when the connection ended first.</summary>
     internal async Task<bool> EnqueueAsync(DataFrame frame, CancellationToken cancellationToken)
@@ -100,6 +103,7 @@ internal sealed class DataSession : IPeerSession
         // The stream is closed before awaiting the loops, so a blocked read ends at once.
         lifetime.Cancel();
         outbound.Writer.TryComplete();
+        control.Writer.TryComplete();
         stream.Dispose();
         if (run is not null) await SuppressConnectionEndAsync(run).ConfigureAwait(false);
         lifetime.Dispose();
@@ -167,8 +171,20 @@ internal sealed class DataSession : IPeerSession
     private async Task SendLoopAsync(CancellationToken token)
     {
         var header = new byte[48];
-        await foreach (var queued in outbound.Reader.ReadAllAsync(token).ConfigureAwait(false))
+        Task<bool>? controlReady = null, outboundReady = null;
+        while (true)
         {
+            if (!control.Reader.TryRead(out var queued) && !outbound.Reader.TryRead(out queued))
+            {
+                // One pending wait per queue at a time; the one that did not fire is kept for the next round.
+                controlReady ??= control.Reader.WaitToReadAsync(token).AsTask();
+                outboundReady ??= outbound.Reader.WaitToReadAsync(token).AsTask();
+                var ready = await Task.WhenAny(controlReady, outboundReady).ConfigureAwait(false);
+                if (!await ready.ConfigureAwait(false)) return;
+                if (controlReady.IsCompleted) controlReady = null;
+                if (outboundReady.IsCompleted) outboundReady = null;
+                continue;
+            }
             if (OutboundAllowed?.Invoke(queued) == false) continue;
             // Frames are stamped when written, so frames queued by concurrent senders still leave
             // in increasing order.
