@@ -527,12 +527,12 @@ public partial class MainWindow : Window
     private async Task ApplyPeerRuntimeConfigurationAsync(
         AppSettings candidate, PeerChangeSet changes)
     {
-        // Disabled or updated peers block their previous device id from auto pairing, and added or
-        // enabled peers unblock their current id.
+        // Removed, disabled or updated peers block their previous device id from auto pairing, and
+        // added or enabled peers unblock their current id.
         foreach (var change in changes.Changes)
         {
             if (change.Previous?.RemoteDeviceId is { } previousId &&
-                change.Kind is PeerChangeKind.Disabled or PeerChangeKind.Updated)
+                change.Kind is PeerChangeKind.Removed or PeerChangeKind.Disabled or PeerChangeKind.Updated)
                 autoPairingBlockedDeviceIds.Add(previousId);
             if (change.Current?.RemoteDeviceId is { } currentId &&
                 change.Kind is PeerChangeKind.Added or PeerChangeKind.Enabled)

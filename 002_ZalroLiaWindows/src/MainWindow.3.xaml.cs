@@ -364,6 +364,13 @@ public partial class MainWindow : Window
             device.InputPort,
             loadedSettings.PairingCode,
             lifetime.Token));
+        // A finished probe leaves the map on the UI thread, so the device can be probed again and
+        // another device takes its place.
+        var probe = sharedCodeProbes[device.DeviceId];
+        _ = probe.ContinueWith(_ => Dispatcher.BeginInvoke(() =>
+        {
+            if (sharedCodeProbes.GetValueOrDefault(device.DeviceId) == probe) sharedCodeProbes.Remove(device.DeviceId);
+        }), TaskScheduler.Default);
     }
 
     private async Task PersistSharedCodeEnrollmentAsync(

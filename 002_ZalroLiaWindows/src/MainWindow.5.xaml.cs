@@ -115,6 +115,8 @@ public partial class MainWindow : Window
         // peer. Example: 3 peers, current index 2, (2+1)%3 = 0.
         int currentIndex = lastHotkeyPeerId is { } previous ? Array.FindIndex(peers, peer => peer.Id == previous) : -1;
         var target = peers[(currentIndex + 1) % peers.Length];
+        // The coordinator starts a peer only from local control, so control comes home first.
+        coordinator.ReturnToLocal();
         // The remembered peer changes only when the coordinator accepts the switch.
         if (coordinator.TrySwitchToPeer(target.Id)) lastHotkeyPeerId = target.Id;
     }
@@ -719,9 +721,11 @@ public partial class MainWindow : Window
             ShowConnectionActivity("文件：" + status.Description);
             ShowTransferProgress(status);
             // Terminal phases free the outgoing entry and its ephemeral file.
-            if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Cancelled or FileTransferPhase.Failed)
+            if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Cancelled or FileTransferPhase.Failed
+                or FileTransferPhase.Rejected)
                 activeOutgoingTransfers.Remove(status.TransferId);
-            if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Cancelled or FileTransferPhase.Failed)
+            if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Cancelled or FileTransferPhase.Failed
+                or FileTransferPhase.Rejected)
                 DeleteEphemeralTransferFile(status.TransferId);
             UpdateFileActionState();
         });

@@ -302,7 +302,7 @@ public partial class MainWindow
                 }
                 using var dialog = new System.Windows.Forms.FolderBrowserDialog
                 {
-                    Description = $"选择 {offer.Files.Count} 个文件的保存位置",
+                    Description = $"选择 {offer.FileCount} 个文件的保存位置",
                     UseDescriptionForTitle = true,
                     ShowNewFolderButton = true
                 };

@@ -461,7 +461,8 @@ internal sealed class FileClipboardController : IAsyncDisposable
     {
         // Terminal phases free a request slot, so new requests can be accepted under the limit of
         // 2.
-        if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Cancelled or FileTransferPhase.Discarded)
+        if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Cancelled or FileTransferPhase.Discarded
+            or FileTransferPhase.Rejected)
             Post(() => requestedTransfers.Remove((status.PeerId, status.TransferId)));
     }
     private void OnFrameReceived(Guid peer, DataFrame frame, Guid session)

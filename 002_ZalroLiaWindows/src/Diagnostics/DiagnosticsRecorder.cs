@@ -78,7 +78,8 @@ internal sealed class DiagnosticsRecorder
         Append("File", status.Phase.ToString(), status.PeerId,
             value: status.TransferredBytes, total: status.TotalBytes);
         // Terminal phases drop the entry so filePhases does not grow with finished transfers.
-        if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Failed or FileTransferPhase.Cancelled)
+        if (status.Phase is FileTransferPhase.Completed or FileTransferPhase.Failed or FileTransferPhase.Cancelled
+            or FileTransferPhase.Rejected)
         {
             filePhases.TryRemove(key, out _);
         }
