@@ -18,6 +18,11 @@ public sealed class NetworkingTests
         Assert.True(ZalroLiaDiscoveryProtocol.TryParseAnnouncement(packet, IPAddress.Loopback, out var device));
         Assert.Equal(new DiscoveredZalroLiaDevice(id, "书房电脑", IPAddress.Loopback, 24800, 24801, TimeSpan.FromSeconds(120)) { PairingPort = 24803 }, device);
         Assert.False(ZalroLiaDiscoveryProtocol.TryParseAnnouncement(packet.AsSpan(0, packet.Length - 3), IPAddress.Loopback, out _));
+        var query = ZalroLiaDiscoveryProtocol.CreateQuery();
+        Assert.True(ZalroLiaDiscoveryProtocol.IsServiceQuery(query));
+        query[13] = packet[13] = 0xFF;
+        Assert.False(ZalroLiaDiscoveryProtocol.IsServiceQuery(query));
+        Assert.False(ZalroLiaDiscoveryProtocol.TryParseAnnouncement(packet, IPAddress.Loopback, out _));
     }
 
     [Fact]

@@ -359,7 +359,7 @@ public static class ZalroLiaDiscoveryProtocol
         var safeName = string.IsNullOrWhiteSpace(value) ? "未命名电脑" : value.Trim();
         if (safeName.Length > 64)
         {
-            safeName = safeName[..64];
+            safeName = char.IsHighSurrogate(safeName[63]) ? safeName[..63] : safeName[..64];
         }
         // TXT 长度按 UTF-8 字节限制，截断时避免切断代理对和多字节字符。
         while (Encoding.UTF8.GetByteCount("name=" + safeName) > 255)
