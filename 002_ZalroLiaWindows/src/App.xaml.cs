@@ -94,7 +94,8 @@ internal static class Program
 					return 4;
 				}
 				using var injector = new InputInjector(recordFailuresForSupervisor: true);
-				return injector.IsSecureDesktop && new SecureDesktopInputClient().TryValidateAgent() ? 0 : 5;
+				using var client = new SecureDesktopInputClient();
+				return injector.IsSecureDesktop && client.TryValidateAgent() ? 0 : 5;
 			}
 			catch
 			{

@@ -546,7 +546,7 @@ public partial class MainWindow : Window
                     // instead of kept.
                     if (await sourceHub.TrySwitchEndpointAsync(peerId, host, discoveredPort, discoveredDataPort))
                     {
-                        if (sourceEndpoints.TrySetPortAndAuthenticate(peerId, discoveredPort)) sourceEndpoints.MarkFailed(peerId);
+                        if (!sourceEndpoints.TrySetPortAndAuthenticate(peerId, discoveredPort)) sourceEndpoints.MarkFailed(peerId);
                     }
                     else
                     {

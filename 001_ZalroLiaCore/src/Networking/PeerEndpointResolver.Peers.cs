@@ -28,8 +28,9 @@ public sealed partial class PeerEndpointResolver
     }
 
     /// <summary>
-    /// Moves the authenticated endpoint to a new port. True when it moved: the address was then
-    /// authenticated on the old port only and has to be authenticated again (see MarkFailed).
+    /// Moves the authenticated endpoint to a new port. False when the peer has none or it already
+    /// stands on that port; after an address change the authenticated address is then stale, and
+    /// the caller marks it failed (see MarkFailed).
     /// </summary>
     public bool TrySetPortAndAuthenticate(Guid peerId, int port)
     {

@@ -812,7 +812,10 @@ public partial class DeviceWorkspaceControl : UserControl
             item.Portal.TargetEdge = portal.TargetEdge;
             item.Portal.StartRatio = portal.StartRatio;
             item.Portal.EndRatio = portal.EndRatio;
-            item.HasTopologySlot = portal.Enabled;
+            // A disabled peer's portal is stored disabled, so it keeps the slot it holds unless an
+            // enabled portal now takes its edge.
+            item.HasTopologySlot = portal.Enabled || !item.Peer.Enabled && item.HasTopologySlot &&
+                !settings.Portals.Any(other => other.Enabled && other.LocalEdge == portal.LocalEdge);
         }
         DeviceList.Items.Refresh();
         LoadSelectedTopology();

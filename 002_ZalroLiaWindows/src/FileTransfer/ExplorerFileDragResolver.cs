@@ -122,9 +122,10 @@ internal static class ExplorerFileDragResolver
                     soleSelectionPaths = selectedPaths;
                     distinctSelectionCount++;
                 }
-                catch (COMException)
+                catch (Exception exception) when (exception is COMException or TargetInvocationException { InnerException: COMException })
                 {
-                    // Explorer windows can disappear while Shell.Application walks its list.
+                    // Explorer windows can disappear while Shell.Application walks its list. Late
+                    // binding hands that failure on wrapped in a TargetInvocationException.
                 }
                 finally
                 {
@@ -192,7 +193,7 @@ internal static class ExplorerFileDragResolver
                 }
             }
         }
-        catch (COMException)
+        catch (Exception exception) when (exception is COMException or TargetInvocationException { InnerException: COMException })
         {
             // Another shell implementation may be active.
         }

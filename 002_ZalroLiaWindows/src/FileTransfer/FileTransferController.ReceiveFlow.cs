@@ -53,16 +53,21 @@ internal sealed partial class FileTransferController
         IncomingFlow flow,
         bool terminal)
     {
-        if (!flow.Return(terminal))
+        // Closed and removed under the admission lock, so a frame never rents a closed flow that
+        // is still in the table.
+        lock (incomingAdmissionSync)
         {
-            return;
-        }
-        // Removes only this instance, so a newer flow registered under the same key is never
-        // disposed here.
-        if (incoming.TryRemove(
-                new KeyValuePair<(Guid PeerId, Guid TransferId), IncomingFlow>(key, flow)))
-        {
-            flow.Dispose();
+            if (!flow.Return(terminal))
+            {
+                return;
+            }
+            // Removes only this instance, so a newer flow registered under the same key is never
+            // disposed here.
+            if (incoming.TryRemove(
+                    new KeyValuePair<(Guid PeerId, Guid TransferId), IncomingFlow>(key, flow)))
+            {
+                flow.Dispose();
+            }
         }
     }
 

@@ -64,7 +64,7 @@ internal sealed class EdgeDetector
 
     internal void CenterLocalPointer()
     {
-        NativeMethods.GetCursorPos(out var point);
+        TryReadCursorPosition(out var point);
         var bounds = CurrentDisplays.Find(point.X, point.Y).Bounds;
         MoveLocalPointer(bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2);
     }
@@ -147,7 +147,7 @@ internal sealed class EdgeDetector
 
     internal int GetNormalizedPointerPosition(EdgeSide edge)
     {
-        if (!NativeMethods.GetCursorPos(out var point))
+        if (!TryReadCursorPosition(out var point))
             return 32768;
 
         // Measured along the whole virtual screen, not along the display under the pointer.
@@ -156,7 +156,7 @@ internal sealed class EdgeDetector
 
     internal (int X, int Y) GetNormalizedPointer()
     {
-        if (!NativeMethods.GetCursorPos(out var point))
+        if (!TryReadCursorPosition(out var point))
             return (32768, 32768);
 
         var screen = CurrentDisplays.VirtualScreen;
@@ -303,7 +303,7 @@ internal sealed class EdgeDetector
 
     internal bool HasEnteredRemoteInterior(EdgeSide entryEdge, int marginPixels = 8)
     {
-        if (!NativeMethods.GetCursorPos(out var point))
+        if (!TryReadCursorPosition(out var point))
             return false;
 
         var screen = CurrentDisplays.VirtualScreen;

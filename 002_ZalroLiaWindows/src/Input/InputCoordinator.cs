@@ -2655,8 +2655,14 @@ internal sealed partial class InputCoordinator : IDisposable
                 }
                 if (awaitingFileDragPeerId == peerId)
                 {
+                    transport.TrySendReliable(
+                        peerId,
+                        InputMessage.FileDragCancel(
+                            transport.NextSequence(),
+                            awaitingFileDragGeneration));
                     awaitingFileDragPeerId = null;
                     awaitingFileDragStartedAt = 0;
+                    FileDragReady?.Invoke(peerId, awaitingFileDragGeneration, false);
                 }
             }
             // The applied grants are recorded only after all cleanup succeeded. A later call

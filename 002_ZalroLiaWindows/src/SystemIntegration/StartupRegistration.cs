@@ -46,7 +46,8 @@ internal static class StartupRegistration
             }
 
             PrivilegedCodePathSecurity.RequireImage(processPath);
-            var userId = WindowsIdentity.GetCurrent().Name;
+            using var identity = WindowsIdentity.GetCurrent();
+            var userId = identity.Name;
 
             // 6 is create (2) combined with update (4), so an existing task is replaced.
             const int TASK_CREATE_OR_UPDATE = 6;

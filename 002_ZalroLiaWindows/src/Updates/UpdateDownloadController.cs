@@ -114,9 +114,10 @@ internal sealed class UpdateDownloadController : IDisposable
                 cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                 active = cancellation;
                 automaticFlight = !manual;
+                // Published under the lock, so a candidate change cannot be overwritten by it.
+                Change(new("正在验证发行签名并下载安装包…", true, false, 0, release.SizeBytes, false, false));
             }
 
-            Change(new("正在验证发行签名并下载安装包…", true, false, 0, release.SizeBytes, false, false));
             var progress = new Progress<long>(count =>
             {
                 // Late reports after cancellation, a candidate change or completion are ignored so
